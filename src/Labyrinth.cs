@@ -25,7 +25,7 @@ namespace NewLabyrinth
         private readonly HashSet<Node> reserved = new HashSet<Node>();
         private readonly HashSet<(int, Vector3Int)> crossingWhite = new HashSet<(int, Vector3Int)>();
         private readonly Dictionary<Node, Node> crossLink = new Dictionary<Node, Node>();
-        public readonly List<(Vector2Int cell, int lower)> Lifts = new List<(Vector2Int, int)>();
+        public readonly List<(Vector2Int Cell, int Lower)> Lifts = new List<(Vector2Int, int)>();
         private readonly Dictionary<Node, int> liftTarget = new Dictionary<Node, int>();
 
         // A hole in one floor, with a landing on each side of it. The two landings are
@@ -108,7 +108,7 @@ namespace NewLabyrinth
             {
                 regions[floor] = Maze.Partition(size, sections, rng);
                 labyrinth.Floors[floor] = Maze.GenerateInRegions(size, regions[floor], sections, rng, 0.55 + 0.35 * rng.NextDouble());
-                if (horror || tron) labyrinth.Floors[floor].Braid(rng, pLoop, pDiagonal, regions: regions[floor]);
+                if (horror || tron) labyrinth.Floors[floor].Braid(rng, pLoop, pDiagonal, region: regions[floor]);
             }
 
             labyrinth.Start = horror
@@ -126,7 +126,7 @@ namespace NewLabyrinth
                 // A hole is tried first when one is possible. With more than one floor it is tried
                 // only six times in ten, so lifts still get placed. With one floor only holes can
                 // join sections, so a failed hole just moves on to the next step.
-                if (portal && HoleOptions(regions, sections, reached) is var holes && holes.Count > 0
+                if (portal && labyrinth.HoleOptions(regions, sections, reached) is var holes && holes.Count > 0
                     && (labyrinth.FloorCount == 1 || rng.NextDouble() < 0.6)
                     && labyrinth.TryPlaceHole(holes, regions, rng))
                 {
@@ -157,8 +157,8 @@ namespace NewLabyrinth
                     var lift = labyrinth.Lifts[labyrinth.Lifts.Count - 1];
                     // Both sections are added. Only one of them is new, and adding the other to
                     // the set does nothing.
-                    reached.Add(index(lift.lower, regions[lift.lower][lift.cell.x, lift.cell.y]));
-                    reached.Add(index(lift.lower + 1, regions[lift.lower + 1][lift.cell.x, lift.cell.y]));
+                    reached.Add(index(lift.Lower, regions[lift.Lower][lift.Cell.x, lift.Cell.y]));
+                    reached.Add(index(lift.Lower + 1, regions[lift.Lower + 1][lift.Cell.x, lift.Cell.y]));
                 }
             }
 
@@ -627,7 +627,7 @@ namespace NewLabyrinth
                     var option = options[index];
                     if (!CanPlaceLift(option.cell, option.lower)) continue;
                     int gap = int.MaxValue;
-                    foreach (var l in Lifts) gap = Mathf.Min(gap, Mathf.Abs(l.cell.x - option.cell.x) + Mathf.Abs(l.cell.y - option.cell.y));
+                    foreach (var l in Lifts) gap = Mathf.Min(gap, Mathf.Abs(l.Cell.x - option.cell.x) + Mathf.Abs(l.Cell.y - option.cell.y));
                     if (gap > bestGap) { bestGap = gap; bestIndex = index; best = option; }
                 }
                 if (bestIndex < 0) return false;
@@ -715,6 +715,8 @@ namespace NewLabyrinth
             }
             return dist;
         }
+
+        private int Index(Node n) => (n.Floor * Size + n.Cell.y) * Size + n.Cell.x;
 
         public int DistanceAt(int[] dist, Node n) => dist[Index(n)];
 

@@ -467,7 +467,7 @@ namespace NewLabyrinth
         }
 
         /// <summary>Opens walls to turn the perfect maze into a braided one with loops.</summary>
-        public void Braid(System.Random rng, double deadEndShare, double extraOpenings, Vector2Int keepDeadEnd, int[,] region = null)
+        public void Braid(System.Random rng, double deadEndShare, double extraOpenings, Vector2Int? keepDeadEnd = null, int[,] region = null)
         {
             var ends = new List<Vector2Int>();
             for (int x = 0; x < Width; x++)

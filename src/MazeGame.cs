@@ -994,6 +994,48 @@ namespace NewLabyrinth
             return new Node(new Vector2Int(rng.Next(size), rng.Next(size)), floor);
         }
 
+        // Picks `count` dead ends that the start reaches, at least minShare of the farthest
+        // distance away and each as far as possible from those already picked; short of dead
+        // ends, any reachable free square will do. The picks are added to `used`.
+        private List<Node> SpreadDeadEnds(int count, HashSet<Node> used, int[] dist, float minShare)
+        {
+            var ends = new List<Node>();
+            var open = new List<Node>();
+            int far = 0;
+            for (int f = 0; f < Level.FloorCount; f++)
+                for (int x = 0; x < Level.Size; x++)
+                    for (int y = 0; y < Level.Size; y++)
+                    {
+                        var node = new Node(new Vector2Int(x, y), f);
+                        int d = Level.DistanceAt(dist, node);
+                        if (d <= 0 || used.Contains(node) || Level.IsLift(f, node.Cell) || Level.IsPit(f, node.Cell)) continue;
+                        far = Mathf.Max(far, d);
+                        (Level.Floors[f].OpenCount(node.Cell) == 1 ? ends : open).Add(node);
+                    }
+            ends.RemoveAll(n => Level.DistanceAt(dist, n) < far * minShare);
+            var picked = new List<Node>();
+            while (picked.Count < count)
+            {
+                var pool = ends.Count > 0 ? ends : open;
+                if (pool.Count == 0) break;
+                // The first pick is random; each later one is the square farthest from every pick.
+                int best = rng.Next(pool.Count), bestGap = -1;
+                if (picked.Count > 0)
+                    for (int i = 0; i < pool.Count; i++)
+                    {
+                        int gap = int.MaxValue;
+                        foreach (var p in picked)
+                            gap = Mathf.Min(gap, Mathf.Abs(p.Cell.x - pool[i].Cell.x) + Mathf.Abs(p.Cell.y - pool[i].Cell.y)
+                                                 + 4 * Mathf.Abs(p.Floor - pool[i].Floor));
+                        if (gap > bestGap) { bestGap = gap; best = i; }
+                    }
+                picked.Add(pool[best]);
+                used.Add(pool[best]);
+                pool.RemoveAt(best);
+            }
+            return picked;
+        }
+
         private Material Track(Material m)
         {
             materials.Add(m);
@@ -1214,7 +1256,7 @@ namespace NewLabyrinth
                 growables.Add((torch, Vector3.one));
 
                 if (old)
-                    RetroLight.Add(torch.gameObject, new Color(1f, 0.62f, 0.3f), 1.1f, 6.5f, cast: true);
+                    RetroLight.Add(torch.gameObject, new Color(1f, 0.62f, 0.3f), 1.1f, 6.5f, flicker: true);
                 else if (torchLights < MaxTorchLights)
                 {
                     torchLights++;

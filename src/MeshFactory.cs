@@ -316,7 +316,7 @@ namespace NewLabyrinth
             return m.ToMesh("Rock");
         }
 
-        public static GameObject Renderable(string name, Transform parent, Mesh mesh, Material material, bool castShadows = true)
+        public static GameObject Renderable(string name, Transform parent, Mesh mesh, Material material, bool shadow = true)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -325,7 +325,7 @@ namespace NewLabyrinth
             mr.sharedMaterial = material;
             // Two-sided shadow casting lets single-sided geometry such as the tube, floor and
             // ceiling still cast shadows when lit from their back side.
-            mr.shadowCastingMode = castShadows ? ShadowCastingMode.TwoSided : ShadowCastingMode.Off;
+            mr.shadowCastingMode = shadow ? ShadowCastingMode.TwoSided : ShadowCastingMode.Off;
             return go;
         }
     }
