@@ -12,6 +12,16 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
+/// <summary>The build's scene table: each scene is one object holding its script.</summary>
+public static class Scenes
+{
+    public static void Register()
+    {
+        Engine.RegisterScene(GameScene.TitleScene, () => new GameObject("Title").AddComponent<TitleScreen>());
+        Engine.RegisterScene(TitleScreen.GameScene, () => new GameObject("Game").AddComponent<GameScene>());
+    }
+}
+
 static class Program
 {
     static bool fast;
@@ -22,8 +32,7 @@ static class Program
     static int Main(string[] args)
     {
         fast = Array.IndexOf(args, "--fast") >= 0;
-        Engine.RegisterScene(GameScene.TitleScene, () => new GameObject("Title").AddComponent<TitleScreen>());
-        Engine.RegisterScene(TitleScreen.GameScene, () => new GameObject("Game").AddComponent<GameScene>());
+        Scenes.Register();
         SceneManager.LoadScene(GameScene.TitleScene);
         due = clock.Elapsed.TotalSeconds;
         Frame();
