@@ -58,6 +58,74 @@ namespace NewLabyrinth.Tests
         public static string Scene => SceneManager.GetActiveScene().name;
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
 
+        /// <summary>On the title screen: sets the options through the Options menu, then New Game.</summary>
+        public static MazeGame NewGame(GameMode mode, int size = 5, int floors = 1, int rats = 0)
+        {
+            Title();
+            Click("Options");
+            Wait(2f);
+            for (int i = 0; i < 12 && GameSettings.GameMode != mode; i++) Click("Row Mode");
+            for (int i = 0; i < 8 && GameSettings.MazeSize != size; i++) Click("Row Labyrinth Size");
+            for (int i = 0; i < 6 && GameSettings.Floors != floors; i++) Click("Row Floors");
+            for (int i = 0; i < 12 && GameSettings.RatCount != rats; i++) Click("Row Rats");
+            Assert.Equal((mode, size, floors, rats), (GameSettings.GameMode, GameSettings.MazeSize, GameSettings.Floors, GameSettings.RatCount));
+            Key(UnityEngine.InputSystem.Key.Escape);
+            Click("New Game");
+            Frame();
+            var game = Find<MazeGame>();
+            Assert.True(Until(() => game.Running, 6f), "the maze never started");
+            return game;
+        }
+
+        /// <summary>The squares where objects of that name stand in the level.</summary>
+        public static System.Collections.Generic.List<Node> Where(MazeGame game, string name)
+        {
+            var list = new System.Collections.Generic.List<Node>();
+            foreach (var t in game.GetComponentsInChildren<Transform>())
+                if (t.name == name)
+                {
+                    var p = t.position;
+                    list.Add(new Node(new Vector2Int(Mathf.FloorToInt(p.x / MazeGame.CellSize), Mathf.FloorToInt(p.z / MazeGame.CellSize)),
+                        Mathf.RoundToInt((p.y - 1f) / MazeGame.WallHeight)));
+                }
+            return list;
+        }
+
+        static (Node, int) lastPress;
+
+        /// <summary>One frame, pressing the arrow that queues the turn onto the shortest route to
+        /// target: while the player walks toward a square's centre, where the walker takes it.</summary>
+        public static void Steer(MazeGame game, Node target)
+        {
+            var p = game.Player;
+            int want = game.Running && !p.IsTurning ? game.Level.FirstStep(p.Node, target) : -1;
+            var heading = new Vector3(Maze.Dirs[p.Dir].x, 0f, Maze.Dirs[p.Dir].y);
+            var toCentre = game.CellCenter(p.Cell, p.Floor) + Vector3.up * MazeGame.EyeHeight - p.transform.position;
+            if (want < 0 || Vector3.Dot(toCentre, heading) < 0.05f) { Frame(); return; }
+            var maze = game.Level.Floors[p.Floor];
+            bool deadEnd = !maze.IsOpen(p.Cell, p.Dir) && !maze.IsOpen(p.Cell, (p.Dir + 1) % 4) && !maze.IsOpen(p.Cell, (p.Dir + 3) % 4);
+            int delta = (want - p.Dir + 4) % 4;
+            var turn = delta == 0 ? QueuedTurn.Forward : delta == 2 ? QueuedTurn.Back
+                : (delta == 1) != p.Flipped ? QueuedTurn.Right : QueuedTurn.Left;
+            // One press a square and heading, as a player gives; a dead end turns back by itself.
+            if (turn == p.Queued || turn == QueuedTurn.Forward || (turn == QueuedTurn.Back && deadEnd)
+                || lastPress.Equals((p.Node, p.Dir))) { Frame(); return; }
+            lastPress = (p.Node, p.Dir);
+            Key(turn == QueuedTurn.Back ? UnityEngine.InputSystem.Key.DownArrow
+                : turn == QueuedTurn.Left ? UnityEngine.InputSystem.Key.LeftArrow : UnityEngine.InputSystem.Key.RightArrow);
+        }
+
+        /// <summary>Steers toward the target (the goal by default) until done() holds.</summary>
+        public static bool SteerUntil(MazeGame game, Func<bool> done, float seconds, Func<Node> target = null)
+        {
+            for (float t = 0; t < seconds; t += FrameTime)
+            {
+                if (done()) return true;
+                Steer(game, target != null ? target() : new Node(game.Level.Goal, game.Level.GoalFloor));
+            }
+            return done();
+        }
+
         /// <summary>Runs the start itself with the given console input; returns what it printed.</summary>
         public static string Run(string input, string configHome, int timeoutMs = 120000)
         {
