@@ -95,5 +95,207 @@ namespace NewLabyrinth.Tests
             Assert.Contains("lift x1", look);
             Assert.Empty(Engine.Errors);
         }
+
+        // Counts the sounds of a clip as they are played, with the time of each.
+        static System.Collections.Generic.List<float> Listen(string clip, Action frame, Func<bool> until, float seconds)
+        {
+            var times = new System.Collections.Generic.List<float>();
+            for (float t = 0; t < seconds && !until(); t += Play.FrameTime)
+            {
+                int before = AudioSource.Log.Count;
+                frame();
+                for (int i = before; i < AudioSource.Log.Count; i++)
+                    if (AudioSource.Log[i].Clip == clip) times.Add(Time.time);
+            }
+            return times;
+        }
+
+        [Fact]
+        public void HorrorMonsterSpawnsFollowsQuickensTheHeartAndCatches()
+        {
+            var game = Play.NewGame(GameMode.Horror, size: 10);
+            float began = Time.time;
+            Assert.True(Play.Until(() => game.Monster != null, 5f));
+            Assert.InRange(Time.time - began, MazeGame.MonsterDelay, MazeGame.MonsterDelay + 0.5f);
+            int apart = game.Level.DistanceAt(game.Level.Distances(game.Player.Node, out _), game.Monster.Node);
+            Assert.InRange(apart, 8, 12);
+
+            bool caught = false;
+            game.PlayerCaught += () => caught = true;
+            // Walking toward the monster, as a careless player would.
+            var beats = Listen("heartbeat", () => Play.Steer(game, game.Monster.Node), () => caught, 120f);
+            Assert.True(caught, "the monster never caught up");
+            Assert.True(beats.Count >= 3);
+            Assert.True(beats[beats.Count - 1] - beats[beats.Count - 2] < beats[1] - beats[0], "the heartbeat did not quicken");
+            Play.Wait(1f);
+            string look = Play.Look();
+            Assert.Contains("IT GOT YOU", look);
+            Assert.Contains("scream x1", look);
+
+            var level = game.Level;
+            Play.Click("Try Again");
+            Assert.NotSame(level, game.Level);
+            Assert.True(Play.Until(() => game.Running, 6f));
+            Assert.DoesNotContain("IT GOT YOU", Play.Look());
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ShiftingSwapsWallsAwayFromThePlayerAndKeepsTheMazeWhole()
+        {
+            var game = Play.NewGame(GameMode.Shifting, size: 10);
+            var maze = game.Level.Floors[0];
+            bool[] Walls()
+            {
+                var w = new bool[10 * 10 * 2];
+                for (int x = 0; x < 10; x++) for (int y = 0; y < 10; y++) for (int d = 0; d < 2; d++) w[(x * 10 + y) * 2 + d] = maze.IsOpen(new Vector2Int(x, y), d);
+                return w;
+            }
+            var before = Walls();
+            Play.Look();
+            Node player = default;
+            Assert.True(Play.Until(() => { player = game.Player.Node; return !Walls().SequenceEqual(before); }, MazeGame.ShiftInterval + 1f));
+            var after = Walls();
+            Assert.Equal(before.Count(o => o), after.Count(o => o));
+            for (int i = 0; i < after.Length; i++)
+            {
+                if (after[i] == before[i]) continue;
+                var c = new Vector2Int(i / 2 / 10, i / 2 % 10);
+                Assert.True(Mathf.Abs(c.x - player.Cell.x) + Mathf.Abs(c.y - player.Cell.y) > 1, "a wall moved beside the player");
+                Assert.NotEqual(game.Level.Goal, c);
+            }
+            foreach (int d in maze.Distances(game.Level.Start)) Assert.True(d >= 0, "a square was cut off");
+            Play.Frame();
+            Assert.Contains("rise x1", Play.Look()); // the rumble serves the rise and the shift
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void EndlessCountsDownAddsTheBonusesAndKeepsTheBest()
+        {
+            var game = Play.NewGame(GameMode.Endless);
+            Play.Frame();
+            float full = MazeGame.EndlessBaseTime(5, 1);
+            Assert.Contains("00:" + Mathf.CeilToInt(game.TimeLeft), Play.Look());
+            float bonus = -1f;
+            game.TimeBonus += b => bonus = b;
+            Assert.True(Play.SteerUntil(game, () => bonus >= 0, full), "the first level was not solved in time");
+            Assert.Equal(full, game.LastBonus);
+            Assert.Equal(Mathf.Floor(Mathf.Max(0f, full * 0.5f - game.ElapsedTime)), game.LastSpeedBonus);
+            Assert.True(Play.Until(() => Play.Look().Contains("Level 1 cleared!"), 1f));
+
+            int cleared = -1;
+            game.TimeUp += n => cleared = n;
+            Assert.True(Play.Until(() => cleared >= 0, 200f), "time never ran out");
+            Play.Wait(0.5f);
+            string look = Play.Look();
+            Assert.Contains("TIME'S UP", look);
+            Assert.Contains(cleared == 1 ? "1 level cleared" : cleared + " levels cleared", look);
+            Assert.True(GameSettings.EndlessBest >= cleared);
+            Assert.Equal(GameSettings.EndlessBest, PlayerPrefs.GetInt("nl3d.endlessBest"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void KeysOpenTheDoorToTheSmiley()
+        {
+            var game = Play.NewGame(GameMode.Keys);
+            Play.Frame();
+            Assert.Contains("KEYS 0/1", Play.Look());
+            Assert.Equal(-1, game.Level.FirstStep(game.Player.Node, Goal(game)));
+            var key = Play.Where(game, "Key").First();
+            Assert.True(Play.SteerUntil(game, () => game.KeysFound == 1, 90f, () => key), "never reached the key");
+            Play.Frame();
+            string look = Play.Look();
+            Assert.Contains("KEYS 1/1", look);
+            Assert.Contains("The door is open!", look);
+            Assert.Contains("key x1", look);
+            Assert.Contains("unlock x1", look);
+            bool solved = false;
+            game.MazeSolved += _ => solved = true;
+            Assert.True(Play.SteerUntil(game, () => solved, 90f), "the smiley stayed shut away");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void FakeSmileySendsThePlayerBackToTheStart()
+        {
+            var game = Play.NewGame(GameMode.FakeSmileys);
+            var fake = Play.Where(game, "Fake Smiley").Single();
+            bool fooled = false;
+            game.FakeTouched += () => fooled = true;
+            Assert.True(Play.SteerUntil(game, () => fooled, 90f, () => fake), "never reached the sad smiley");
+            Play.Frame();
+            Assert.Contains("Wrong smiley!", Play.Look());
+            Assert.True(Play.Until(() => game.Player.Cell == game.Level.Start, 2f));
+            Assert.True(game.Level.Floors[0].IsOpen(game.Level.Start, game.Player.Dir), "not facing into the maze");
+            Assert.Empty(Play.Where(game, "Fake Smiley"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void CartographerIsSolvedWhenEverySquareIsWalked()
+        {
+            var game = Play.NewGame(GameMode.Cartographer);
+            Play.Frame();
+            Assert.Contains("MAPPED 4%", Play.Look());
+            bool solved = false;
+            game.MazeSolved += _ => solved = true;
+            Node Nearest()
+            {
+                var dist = game.Level.Distances(game.Player.Node, out _);
+                Node best = game.Player.Node;
+                int bestD = int.MaxValue;
+                for (int x = 0; x < 5; x++) for (int y = 0; y < 5; y++)
+                {
+                    var n = new Node(new Vector2Int(x, y), 0);
+                    int d = game.Level.DistanceAt(dist, n);
+                    if (d > 0 && d < bestD && !game.Visited.Contains(n)) { bestD = d; best = n; }
+                }
+                return best;
+            }
+            int seen = 1;
+            Assert.True(Play.SteerUntil(game, () =>
+            {
+                Assert.True(game.Visited.Count >= seen);
+                seen = game.Visited.Count;
+                return solved;
+            }, 200f, Nearest), "the map was never finished");
+            Assert.Equal(100f, game.MappedPercent);
+            Play.Wait(1f);
+            Assert.Contains("Labyrinth mapped!", Play.Look());
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void SonarPulsesEveryTwoSecondsWithItsPing()
+        {
+            var game = Play.NewGame(GameMode.Sonar);
+            var pings = Listen("ping", Play.Frame, () => false, 6.2f);
+            Assert.Equal(3, pings.Count);
+            Assert.Equal(2f, pings[2] - pings[1], 1);
+            Assert.True(RenderSettings.ambientLight.r > 0f || Play.Until(() => RenderSettings.ambientLight.r > 0f, 1f));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void TronTrailLocksRiddenSquaresUntilThePlayerIsTrapped()
+        {
+            var game = Play.NewGame(GameMode.TronTrail);
+            var start = game.Player.Node;
+            Assert.True(Play.Until(() => !game.Player.Node.Equals(start), 5f));
+            Assert.False(game.IsBlocked(start));
+            Assert.True(Play.Until(() => game.IsBlocked(start), MazeGame.TronLockDelay + 1f));
+            bool trapped = false;
+            game.PlayerTrapped += () => trapped = true;
+            Assert.True(Play.Until(() => trapped || game.MazeNumber > 1, 300f), "never boxed in");
+            if (!trapped) Assert.True(Play.Until(() => trapped, 300f), "never boxed in");
+            Play.Frame();
+            Assert.Contains("TRAPPED", Play.Look());
+            Play.Click("Try Again");
+            Assert.True(Play.Until(() => game.Running, 6f));
+            Assert.False(game.IsBlocked(game.Player.Node));
+            Assert.Empty(Engine.Errors);
+        }
     }
 }

@@ -244,6 +244,7 @@ namespace UnityEngine
             OpenedUrls.Clear();
             Errors.Clear();
             AudioSource.ClearLog();
+            ScreenReader.soundsSeen = 0;
             Shader.ClearGlobals();
             InputSystem.Keyboard.current.EndFrame();
             InputSystem.Mouse.current.EndFrame();

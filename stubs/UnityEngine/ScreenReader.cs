@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     public static class ScreenReader
     {
-        static int soundsSeen;
+        internal static int soundsSeen;
 
         // Root canvases by sorting order, then by creation; each walked depth first.
         static IEnumerable<Transform> DrawOrder()
@@ -136,7 +136,6 @@ namespace UnityEngine
             else sb.AppendLine("no camera");
 
             var log = AudioSource.Log;
-            if (soundsSeen > log.Count) soundsSeen = 0;
             var sounds = log.Skip(soundsSeen).Where(e => !e.Music)
                 .GroupBy(e => (e.Clip, Mathf.Round(e.Level * 1000f) / 1000f, Mathf.Round(e.Volume * 1000f) / 1000f))
                 .Select(g => $"{g.Key.Clip} x{g.Count()} (level {g.Key.Item2:0.###}, volume {g.Key.Item3:0.###})").ToList();
