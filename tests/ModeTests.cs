@@ -64,13 +64,32 @@ namespace NewLabyrinth.Tests
             var p = game.Player;
             foreach (bool flipped in new[] { false, true })
             {
-                if (flipped)
-                {
-                    var rock = Play.Where(game, "Rock").First();
-                    Assert.True(Play.SteerUntil(game, () => p.Flipped, 120f, () => rock), "never reached a rock");
-                }
+                // Wait for a junction without pressing anything; between waits, roam toward a far
+                // square, then let two squares go by so that no press of the roaming is still pending.
                 int side = 0;
-                Assert.True(Play.Until(() => (side = JunctionAhead(game)) != 0, 90f), "no junction came");
+                for (int tries = 0; tries < 12 && side == 0; tries++)
+                {
+                    // A rock turns the view over (or back): one is sought while the view is not as wanted.
+                    if (p.Flipped != flipped && Play.Where(game, "Rock").Count == 0)
+                    {
+                        Play.Key(Key.Escape);
+                        Play.Click("New Maze");
+                        Assert.True(Play.Until(() => game.Running, 6f));
+                    }
+                    if (p.Flipped != flipped)
+                    {
+                        var rock = Play.Where(game, "Rock").First();
+                        Assert.True(Play.SteerUntil(game, () => p.Flipped == flipped, 120f, () => rock), "never reached a rock");
+                    }
+                    if (Play.Until(() => p.Queued == QueuedTurn.None && p.Flipped == flipped && (side = JunctionAhead(game)) != 0, 8f)) break;
+                    var dist = game.Level.Floors[0].Distances(p.Cell);
+                    var far = p.Cell;
+                    for (int x = 0; x < 10; x++) for (int y = 0; y < 10; y++)
+                        if (dist[x, y] > dist[far.x, far.y] && new Vector2Int(x, y) != game.Level.Goal) far = new Vector2Int(x, y);
+                    Play.SteerUntil(game, () => p.Cell == far, 4f, () => new Node(far, 0));
+                    for (int i = 0; i < 2; i++) { var c = p.Cell; Play.Until(() => p.Cell != c, 5f); }
+                }
+                Assert.True(side != 0, "no junction came");
                 int dir = p.Dir;
                 // Left turns anticlockwise on screen, clockwise in the world while the view is upside down.
                 Play.Key((side < 0) != flipped ? Key.LeftArrow : Key.RightArrow);
@@ -241,8 +260,11 @@ namespace NewLabyrinth.Tests
             Assert.Contains("MAPPED 4%", Play.Look());
             bool solved = false;
             game.MazeSolved += _ => solved = true;
+            // The nearest square not yet walked, kept until it is.
+            Node next = game.Player.Node;
             Node Nearest()
             {
+                if (!game.Visited.Contains(next)) return next;
                 var dist = game.Level.Distances(game.Player.Node, out _);
                 Node best = game.Player.Node;
                 int bestD = int.MaxValue;
@@ -252,7 +274,7 @@ namespace NewLabyrinth.Tests
                     int d = game.Level.DistanceAt(dist, n);
                     if (d > 0 && d < bestD && !game.Visited.Contains(n)) { bestD = d; best = n; }
                 }
-                return best;
+                return next = best;
             }
             int seen = 1;
             Assert.True(Play.SteerUntil(game, () =>
@@ -296,6 +318,193 @@ namespace NewLabyrinth.Tests
             Assert.True(Play.Until(() => game.Running, 6f));
             Assert.False(game.IsBlocked(game.Player.Node));
             Assert.Empty(Engine.Errors);
+        }
+
+        static Portal PortalNamed(string name) =>
+            UnityEngine.Object.FindObjectsByType<Portal>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(p => p.name == name);
+
+        // Steers toward target, pressing the key once `ready` holds, until `done`.
+        static bool SteerAndPress(MazeGame game, Func<Node> target, Func<bool> ready, Key key, Func<bool> done, float seconds)
+        {
+            for (float t = 0; t < seconds; t += Play.FrameTime)
+            {
+                if (done()) return true;
+                if (ready()) Play.Key(key); else Play.Steer(game, target());
+            }
+            return done();
+        }
+
+        [Fact]
+        public void PortalsGoOnWhitePanelsOnlyAndCarryThePlayerOverTheHole()
+        {
+            var game = Play.NewGame(GameMode.Portal);
+            var p = game.Player;
+            Labyrinth level = null;
+            Maze maze = null;
+            Labyrinth.Crossing crossing = default;
+            Vector2Int white = default;
+            int wall = 0;
+
+            // The square whose wall straight ahead a throw would hit, past open ways and see-through
+            // walls as the game's throw goes; null off the grid or while turning.
+            Vector2Int? ThrowAt()
+            {
+                var c = p.Cell;
+                for (int s = 0; s < 10 && !p.IsTurning; s++)
+                {
+                    if (!maze.IsOpen(c, p.Dir) && !level.IsSeeThrough(0, Maze.WallKey(c, p.Dir))) return c;
+                    c += Maze.Dirs[p.Dir];
+                    if (!maze.InBounds(c)) return null;
+                }
+                return null;
+            }
+
+            // A maze whose start's band has a hole to cross, a white panel of its own and a plain
+            // wall to miss; else New Maze.
+            for (int attempt = 0; ; attempt++)
+            {
+                Assert.True(attempt < 10, "no maze offered a hole to cross");
+                if (attempt > 0)
+                {
+                    Play.Key(Key.Escape);
+                    Play.Click("New Maze");
+                    Assert.True(Play.Until(() => game.Running, 6f));
+                }
+                level = game.Level;
+                maze = level.Floors[0];
+                var reach = maze.Distances(level.Start);
+                var crossings = level.Crossings.Where(c => c.Floor == 0 && reach[c.A.x, c.A.y] >= 0).ToList();
+                var whites = Enumerable.Range(0, 25 * 4).Select(i => (cell: new Vector2Int(i / 4 / 5, i / 4 % 5), dir: i % 4))
+                    .Where(w => reach[w.cell.x, w.cell.y] >= 0 && level.IsWhite(0, w.cell, w.dir) && maze.OpenCount(w.cell) == 1).ToList();
+                if (crossings.Count == 0 || whites.Count == 0) continue;
+                (crossing, (white, wall)) = (crossings[0], whites[0]);
+                // A plain wall straight ahead refuses a portal.
+                if (!Play.Until(() => ThrowAt() is Vector2Int c && !level.IsWhite(0, c, p.Dir), 10f)) continue;
+                Play.Key(Key.Q);
+                Assert.False(PortalNamed("Blue Portal").Placed);
+                Assert.Contains("portalfail x1", Play.Look());
+                break;
+            }
+            // Each maze has its own pair.
+            var blue = PortalNamed("Blue Portal");
+            var orange = PortalNamed("Orange Portal");
+            int near = level.Regions[0][crossing.A.x, crossing.A.y], far = level.Regions[0][crossing.B.x, crossing.B.y];
+
+            Assert.True(SteerAndPress(game, () => new Node(white, 0), () => !p.IsTurning && p.Cell == white && p.Dir == wall,
+                Key.Q, () => blue.Placed, 120f), "never threw the blue portal onto the white panel");
+            Assert.Equal(new Node(white, 0), blue.At);
+            // Over the hole from its landing, come to from the square behind it.
+            var behind = crossing.A - Maze.Dirs[crossing.Dir];
+            bool Over() => ThrowAt() is Vector2Int c && level.IsWhite(0, c, p.Dir) && level.Regions[0][c.x, c.y] == far;
+            Assert.True(SteerAndPress(game, () => new Node(p.Cell == behind || p.Cell == crossing.A ? crossing.A : behind, 0), Over,
+                Key.E, () => orange.Placed, 120f), "never threw the orange portal over the hole");
+            Assert.Equal(far, level.Regions[0][orange.At.Cell.x, orange.At.Cell.y]);
+
+            Assert.NotEqual(near, far);
+            Assert.True(Play.SteerUntil(game, () => level.Regions[0][p.Cell.x, p.Cell.y] == far, 120f, () => new Node(white, 0)),
+                "never came out of the orange portal");
+            Assert.Equal(orange.At.Cell, p.Cell);
+            Assert.Contains("portalenter x1", Play.Look());
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void OldSchoolRendersLowResolutionAt12FramesWithRetroLightsAndClassicMenus()
+        {
+            var game = Play.NewGame(GameMode.Sonar, look: GraphicsMode.OldSchool);
+            Assert.Equal(GraphicsRig.OldSchoolFps, Application.targetFrameRate);
+            var target = game.Player.Camera.targetTexture;
+            Assert.Equal((640, GraphicsRig.OldSchoolHeight), (target.width, target.height));
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None), c => c.name == "Present Camera" && c.enabled);
+            Play.Frame();
+            Assert.Equal(1f, Shader.GetGlobalFloat("_RetroEnabled"));
+            Assert.True(Shader.GetGlobalFloat("_RetroLightCount") >= 1f);
+
+            Play.Key(Key.Escape);
+            string paused = Play.Look();
+            Assert.Contains("Paused", paused);
+            Assert.Contains("> [Resume]", paused);
+            Play.Click("Resume");
+
+            bool solved = false;
+            game.MazeSolved += _ => solved = true;
+            Assert.True(Play.SteerUntil(game, () => solved, 120f));
+            Play.Frame();
+            string alert = Play.Look();
+            Assert.Contains("New Labyrinth 3D", alert);
+            Assert.Contains("You found the smiley! / Maze 1 complete", alert);
+            Play.Click("OK");
+            Assert.DoesNotContain("You found the smiley!", Play.Look());
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void RatsWanderTheOpenPassagesAndTheStartSignGoesOncePassed()
+        {
+            var game = Play.NewGame(GameMode.Normal, rats: 3);
+            var rats = game.GetComponentsInChildren<Rat>();
+            Assert.Equal(3, rats.Length);
+            var maze = game.Level.Floors[0];
+            Vector2Int Cell(Rat r) => new Vector2Int(Mathf.FloorToInt(r.transform.position.x / MazeGame.CellSize), Mathf.FloorToInt(r.transform.position.z / MazeGame.CellSize));
+            var last = rats.Select(Cell).ToArray();
+            int moves = 0;
+            for (float t = 0; t < 10f; t += Play.FrameTime)
+            {
+                Play.Frame();
+                for (int i = 0; i < rats.Length; i++)
+                {
+                    var now = Cell(rats[i]);
+                    if (now == last[i]) continue;
+                    int d = Array.IndexOf(Maze.Dirs, now - last[i]);
+                    Assert.True(d >= 0 && maze.IsOpen(last[i], d), "a rat went through a wall");
+                    last[i] = now;
+                    moves++;
+                }
+            }
+            Assert.True(moves >= 3);
+            Assert.True(Play.Until(() => Play.Where(game, "Start Sign").Count == 0, 10f), "the start sign stayed");
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void SoundsPlayAtTheirLevelsAndTheMusicFollowsTheSetting()
+        {
+            Play.Title();
+            var saved = (GameSettings.SfxVolume, GameSettings.MusicTrack);
+            try
+            {
+                Play.Wait(1f);
+                Assert.Contains("music: titlescreen at volume 0.45", Play.Look());
+                Play.Click("Options");
+                Play.Wait(2f);
+                Play.Click("Row Sound Effects");
+                while (GameSettings.SfxVolume > 0.51f) Play.Key(Key.LeftArrow);
+                for (int i = 0; i < 8 && GameSettings.MusicTrack != 1; i++) Play.Click("Row Music Track");
+                Play.Wait(1f);
+                Assert.Contains("music: track1 at volume 0.45", Play.Look());
+                for (int i = 0; i < 8 && GameSettings.MusicTrack != GameSettings.RandomTrack; i++) Play.Click("Row Music Track");
+                Play.Key(Key.Escape);
+                Play.Wait(1f);
+                Assert.Contains("music: titlescreen", Play.Look());
+
+                Play.Click("New Game");
+                Play.Frame();
+                var game = Play.Find<MazeGame>();
+                Assert.True(Play.Until(() => game.Running, 6f));
+                Play.Wait(1f);
+                string first = Play.Look();
+                Assert.Contains("step x", first);
+                Assert.Contains("(level 0.175, volume 0.5)", first);
+                Assert.DoesNotContain("music: titlescreen", first);
+                string track = first.Substring(first.IndexOf("music: ", StringComparison.Ordinal));
+                Assert.True(Play.SteerUntil(game, () => game.MazeNumber == 2 && game.Running, 150f));
+                Play.Wait(1f);
+                string second = Play.Look();
+                Assert.Contains("win x1 (level 1, volume 0.5)", second);
+                Assert.DoesNotContain(track, second);
+                Assert.Empty(Engine.Errors);
+            }
+            finally { (GameSettings.SfxVolume, GameSettings.MusicTrack) = saved; }
         }
     }
 }

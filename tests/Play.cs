@@ -59,7 +59,7 @@ namespace NewLabyrinth.Tests
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
 
         /// <summary>On the title screen: sets the options through the Options menu, then New Game.</summary>
-        public static MazeGame NewGame(GameMode mode, int size = 5, int floors = 1, int rats = 0)
+        public static MazeGame NewGame(GameMode mode, int size = 5, int floors = 1, int rats = 0, GraphicsMode look = GraphicsMode.Modern)
         {
             Title();
             Click("Options");
@@ -69,6 +69,7 @@ namespace NewLabyrinth.Tests
             for (int i = 0; i < 6 && GameSettings.Floors != floors; i++) Click("Row Floors");
             for (int i = 0; i < 12 && GameSettings.RatCount != rats; i++) Click("Row Rats");
             Assert.Equal((mode, size, floors, rats), (GameSettings.GameMode, GameSettings.MazeSize, GameSettings.Floors, GameSettings.RatCount));
+            if (look != GameSettings.Mode) Click("Row Graphics");
             Key(UnityEngine.InputSystem.Key.Escape);
             Click("New Game");
             Frame();
@@ -94,24 +95,38 @@ namespace NewLabyrinth.Tests
         static (Node, int) lastPress;
 
         /// <summary>One frame, pressing the arrow that queues the turn onto the shortest route to
-        /// target: while the player walks toward a square's centre, where the walker takes it.</summary>
+        /// target for the square whose choice comes next, as GridWalker makes it: a square is
+        /// chosen as it is entered (an arc ends on that edge), a straight approach may still turn
+        /// late, and a forced bend leaves the queue as it was.</summary>
         public static void Steer(MazeGame game, Node target)
         {
             var p = game.Player;
-            int want = game.Running && !p.IsTurning ? game.Level.FirstStep(p.Node, target) : -1;
             var heading = new Vector3(Maze.Dirs[p.Dir].x, 0f, Maze.Dirs[p.Dir].y);
             var toCentre = game.CellCenter(p.Cell, p.Floor) + Vector3.up * MazeGame.EyeHeight - p.transform.position;
-            if (want < 0 || Vector3.Dot(toCentre, heading) < 0.05f) { Frame(); return; }
-            var maze = game.Level.Floors[p.Floor];
-            bool deadEnd = !maze.IsOpen(p.Cell, p.Dir) && !maze.IsOpen(p.Cell, (p.Dir + 1) % 4) && !maze.IsOpen(p.Cell, (p.Dir + 3) % 4);
+            bool approaching = !p.IsTurning && Vector3.Dot(toCentre, heading) > 0.05f;
+            // Standing at a centre, not turning: a stop (a lift, a rock's flip) whose choice is under way.
+            bool standing = !p.IsTurning && toCentre.sqrMagnitude < 0.0025f;
+            if (!game.Running || standing || (p.IsTurning && game.Level.IsLift(p.Floor, p.Cell))
+                || (!approaching && !game.Level.Floors[p.Floor].IsOpen(p.Cell, p.Dir))) { Frame(); return; }
+            // While walking to a centre the square's own choice is still open; past it, or turning,
+            // the next choice is the square ahead's.
+            var at = approaching ? p.Node : game.Level.Step(p.Node, p.Dir);
+            int want = game.Level.FirstStep(at, target);
+            var m = game.Level.Floors[at.Floor];
+            int ways = 0;
+            foreach (int d in new[] { p.Dir, (p.Dir + 1) % 4, (p.Dir + 3) % 4 }) if (m.IsOpen(at.Cell, d)) ways++;
             int delta = (want - p.Dir + 4) % 4;
+            // A square still holding something (a rock) flips the view before its choice is made.
+            bool flipped = p.Flipped != (game.HasEventAt(at.Cell, at.Floor) && !at.Equals(target));
             var turn = delta == 0 ? QueuedTurn.Forward : delta == 2 ? QueuedTurn.Back
-                : (delta == 1) != p.Flipped ? QueuedTurn.Right : QueuedTurn.Left;
-            // One press a square and heading, as a player gives; a dead end turns back by itself.
-            if (turn == p.Queued || turn == QueuedTurn.Forward || (turn == QueuedTurn.Back && deadEnd)
-                || lastPress.Equals((p.Node, p.Dir))) { Frame(); return; }
-            lastPress = (p.Node, p.Dir);
-            Key(turn == QueuedTurn.Back ? UnityEngine.InputSystem.Key.DownArrow
+                : (delta == 1) != flipped ? QueuedTurn.Right : QueuedTurn.Left;
+            // One press a square and heading, as a player gives; only where the walker has a choice
+            // (a dead end turns back by itself), and Forward only to clear a wrong turn queued.
+            bool choice = turn == QueuedTurn.Back ? ways > 0 : ways > 1;
+            if (want < 0 || !choice || turn == p.Queued || (turn == QueuedTurn.Forward && p.Queued == QueuedTurn.None)
+                || lastPress.Equals((at, p.Dir))) { Frame(); return; }
+            lastPress = (at, p.Dir);
+            Key(turn == QueuedTurn.Back ? UnityEngine.InputSystem.Key.DownArrow : turn == QueuedTurn.Forward ? UnityEngine.InputSystem.Key.UpArrow
                 : turn == QueuedTurn.Left ? UnityEngine.InputSystem.Key.LeftArrow : UnityEngine.InputSystem.Key.RightArrow);
         }
 
