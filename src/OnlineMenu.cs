@@ -101,8 +101,9 @@ namespace NewLabyrinth
             hostButton = UIKit.Button(buttons, "Host", DoHost, ButtonWidth, ButtonHeight);
             UIKit.Button(buttons, "Join", DoJoin, ButtonWidth, ButtonHeight);
             UIKit.Button(buttons, "Back", Close, ButtonWidth, ButtonHeight);
-            status = UIKit.Label(connect, "", 24, TextAnchor.MiddleCenter, UIKit.TextColor);
+            status = UIKit.Label(card, "", 24, TextAnchor.MiddleCenter, UIKit.TextColor);
             UIKit.Size(status, 1000, 70);
+            status.rectTransform.anchorMin = status.rectTransform.anchorMax = status.rectTransform.pivot = new Vector2(0.5f, 0f);
 
             lobbyPage = UIKit.NewRect("Lobby", card).gameObject;
             var lobby = (RectTransform)lobbyPage.transform;

@@ -16,6 +16,8 @@ namespace NewLabyrinth.Tests
             string dir = Path.Combine(Path.GetTempPath(), "nl3d-tests-" + System.Environment.ProcessId);
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            // UPnP searches go to a loopback port where no router listens, never to the multicast group.
+            System.Environment.SetEnvironmentVariable(Upnp.DiscoveryVariable, "127.0.0.1:9");
         }
     }
 }
