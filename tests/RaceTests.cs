@@ -75,11 +75,6 @@ namespace NewLabyrinth.Tests
             public void Dispose() => client.Dispose();
         }
 
-        static void Frames(int n = 20)
-        {
-            for (int i = 0; i < n; i++) { Play.Frame(); System.Threading.Thread.Sleep(2); }
-        }
-
         // Frames until done() holds, for at most `seconds` of real time: the network is not in game time.
         static bool Until(Func<bool> done, float seconds)
         {
@@ -117,7 +112,7 @@ namespace NewLabyrinth.Tests
             Assert.Equal(NetRace.MaxPlayers, net.Players.Count);
 
             crowd[0].Dispose();
-            Frames();
+            Assert.True(Until(() => net.Players.Count == NetRace.MaxPlayers - 1, 3f));
             Assert.Equal(NetRace.MaxPlayers - 1, net.Players.Count);
             Assert.DoesNotContain("P0", net.Players);
             net.StartRace();
@@ -195,12 +190,12 @@ namespace NewLabyrinth.Tests
                 {
                     Assert.Equal("JOIN|Zed", host.Expect("JOIN"));
                     host.Send("LOBBY|3|20|2|5|Host|Zed");
-                    Frames();
+                    Assert.True(Until(() => net.Players.Count == 2, 3f));
                     Assert.Equal((GameMode.Endless, 20, 2, 5), net.Rules);
                     Assert.Equal(new[] { "Host", "Zed" }, net.Players);
 
                     host.Send("START|77|0|5|1|0");
-                    Frames(3);
+                    Assert.True(Until(() => Play.Scene == "Game", 3f));
                     Assert.Equal(77, net.Seed);
                     Assert.Equal((GameMode.Normal, 5, 1, 0), (GameSettings.GameMode, GameSettings.MazeSize, GameSettings.Floors, GameSettings.RatCount));
                     Assert.Equal("Game", Play.Scene);
@@ -208,14 +203,14 @@ namespace NewLabyrinth.Tests
                     Assert.Equal("DONE|1|12500|1", host.Expect("DONE"));
                     host.Send("STAND|Zed,1,1,12500,1,1");
                     host.Send("END");
-                    Frames();
+                    Assert.True(Until(() => net.RaceOver, 3f));
                     Assert.Equal(1, net.Standings.Single().Place);
                     Assert.True(net.RaceOver);
                     host.Send("RETURN");
-                    Frames(3);
+                    Assert.True(Until(() => Play.Scene == "Title", 3f));
                     Assert.Equal("Title", Play.Scene);
                     host.Send("KICK|The host closed the game.");
-                    Frames();
+                    Assert.True(Until(() => reason != null, 3f));
                     Assert.Equal("The host closed the game.", reason);
                     Assert.False(net.Connected);
                 }
