@@ -31,12 +31,16 @@ namespace UnityEngine
         public bool allowMSAA = true;
         float? aspectValue;
         Matrix4x4? projection;
+        static readonly List<Camera> all = new List<Camera>();
+
+        public Camera() => all.Add(this);
+        internal override void OnDestroyed() => all.Remove(this);
 
         public static Camera main
         {
             get
             {
-                foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                foreach (var c in all)
                     if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
                 return null;
             }
