@@ -18,9 +18,6 @@ namespace UnityEngine
         public RequireComponent(Type t) { m_Type0 = t; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     public class Object
     {
         static int nextId;
@@ -43,7 +40,6 @@ namespace UnityEngine
         // Takes effect at the end of the frame, as Unity documents.
         public static void Destroy(Object o) { if (!IsNull(o)) Engine.QueueDestroy(o); }
         public static void Destroy(Object o, float t) => Destroy(o);
-        public static void DestroyImmediate(Object o) { if (!IsNull(o)) Engine.DestroyNow(o); }
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -84,7 +80,6 @@ namespace UnityEngine
         internal bool keepOnLoad;
         bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -238,8 +233,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -336,7 +329,6 @@ namespace UnityEngine
             coroutines.Clear();
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -359,13 +351,8 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public Transform root { get { var t = this; while (t.parentValue != null) t = t.parentValue; return t; } }
-        public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : 0;
-        public void SetAsLastSibling() { if (parentValue != null) { parentValue.children.Remove(this); parentValue.children.Add(this); } }
-        public void SetAsFirstSibling() { if (parentValue != null) { parentValue.children.Remove(this); parentValue.children.Insert(0, this); } }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -374,10 +361,8 @@ namespace UnityEngine
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
             var before = Engine.ActiveStates(gameObject);
             if (parentValue != null) parentValue.children.Remove(this);
-            else Engine.RootsChanged();
             parentValue = p;
             if (p != null) { p.children.Add(this); gameObject.keepOnLoad = false; }
-            Engine.RootsChanged();
             if (worldPositionStays)
             {
                 position = pos;
@@ -392,7 +377,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value.Normalized(); }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -416,8 +400,6 @@ namespace UnityEngine
             set => localRotation = parentValue != null ? Quaternion.Inverse(parentValue.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
         public Vector3 lossyScale
         {
             get
@@ -439,20 +421,11 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
         public bool IsChildOf(Transform ancestor)
         {
             for (var p = this; p != null; p = p.parent) if (p == ancestor) return true;
             return false;
         }
 
-        public Transform Find(string n)
-        {
-            foreach (var c in children) if (c.name == n) return c;
-            return null;
-        }
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) => objects.Add(go);
         internal static IEnumerable<GameObject> AllObjects() => objects.Where(o => !o.destroyed).ToArray();
-        internal static void RootsChanged() { }
 
         /// <summary>The root objects in creation order, as the scene holds them.</summary>
         public static GameObject[] Roots() => objects.Where(o => !o.destroyed && o.transform.parent == null).ToArray();
@@ -218,7 +217,6 @@ namespace UnityEngine
                 foreach (var root in Roots())
                     if (!root.keepOnLoad) DestroyNow(root);
                 SceneManagement.SceneManager.active = name;
-                Time.timeSinceLevelLoadStart = Time.timeDouble;
                 sceneBuilders[name]();
             }
         }
@@ -275,16 +273,14 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static double timeDouble, unscaledTimeDouble, timeSinceLevelLoadStart;
+        internal static double timeDouble, unscaledTimeDouble;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time => (float)timeDouble;
         public static float unscaledTime => (float)unscaledTimeDouble;
         public static float realtimeSinceStartup => (float)unscaledTimeDouble;
-        public static float timeSinceLevelLoad => (float)(timeDouble - timeSinceLevelLoadStart);
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float dt)
         {
@@ -297,7 +293,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            timeDouble = unscaledTimeDouble = timeSinceLevelLoadStart = 0;
+            timeDouble = unscaledTimeDouble = 0;
             deltaTime = unscaledDeltaTime = 0;
             timeScale = 1f;
         }
@@ -306,7 +302,6 @@ namespace UnityEngine
     public static class Application
     {
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
         public static string productName => Attr<AssemblyProductAttribute>()?.Product ?? "Game";
         public static string companyName => Attr<AssemblyCompanyAttribute>()?.Company ?? "DefaultCompany";
         static T Attr<T>() where T : Attribute => Assembly.GetEntryAssembly()?.GetCustomAttribute<T>();
@@ -331,7 +326,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("warning: " + message);
         public static void LogError(object message)
         {
@@ -387,9 +381,6 @@ namespace UnityEngine
             Prefs.TryGetValue(key, out var v) && v.type == "float" && float.TryParse(v.value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") =>
             Prefs.TryGetValue(key, out var v) && v.type == "string" ? v.value : defaultValue;
-        public static bool HasKey(string key) => Prefs.ContainsKey(key);
-        public static void DeleteKey(string key) => Prefs.Remove(key);
-        public static void DeleteAll() => Prefs.Clear();
 
         public static void Save()
         {
@@ -399,9 +390,6 @@ namespace UnityEngine
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             doc.Save(FilePath);
         }
-
-        /// <summary>Forgets what was read, so the next access reads the file again (a new start).</summary>
-        public static void Reload() => prefs = null;
     }
 
     public static class Resources

@@ -48,7 +48,6 @@ namespace UnityEngine.InputSystem
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl aKey => this[Key.A];
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
@@ -62,11 +61,10 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
-        public ButtonControl middleButton { get; } = new ButtonControl();
 
-        /// <summary>Presses button 0 (left), 1 (right) or 2 (middle) for the next frame that runs.</summary>
-        public void Press(int button) => (button == 0 ? leftButton : button == 1 ? rightButton : middleButton).pressed = true;
-        internal void EndFrame() { leftButton.pressed = rightButton.pressed = middleButton.pressed = false; }
+        /// <summary>Presses button 0 (left) or 1 (right) for the next frame that runs.</summary>
+        public void Press(int button) => (button == 0 ? leftButton : rightButton).pressed = true;
+        internal void EndFrame() { leftButton.pressed = rightButton.pressed = false; }
     }
 
     public class Gamepad : InputDevice
@@ -80,7 +78,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightTrigger { get; } = new ButtonControl();
         public ButtonControl startButton { get; } = new ButtonControl();
         public ButtonControl buttonEast { get; } = new ButtonControl();
-        public ButtonControl buttonSouth { get; } = new ButtonControl();
     }
 }
 
@@ -90,8 +87,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal bool pressed;
         public bool wasPressedThisFrame => pressed;
-        public bool isPressed => pressed;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class KeyControl : ButtonControl

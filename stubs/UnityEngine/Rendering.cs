@@ -107,13 +107,10 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         public Shader(string name) { this.name = name; }
-        public static Shader Find(string name) => new Shader(name);
         public static void SetGlobalFloat(string n, float v) => globals[n] = v;
         public static void SetGlobalVector(string n, Vector4 v) => globals[n] = v;
         public static void SetGlobalVectorArray(string n, Vector4[] v) => globals[n] = (Vector4[])v.Clone();
         public static float GetGlobalFloat(string n) => globals.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(string n) => globals.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
-        public static Vector4[] GetGlobalVectorArray(string n) => globals.TryGetValue(n, out var v) && v is Vector4[] f ? f : null;
         internal static void ClearGlobals() => globals.Clear();
     }
 
@@ -135,9 +132,6 @@ namespace UnityEngine
             : n == "_BaseColor" || n == "_Color" ? Color.white : new Color(0, 0, 0, 0);
         public void SetFloat(string n, float f) => props[n] = f;
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public bool HasProperty(string n) => props.ContainsKey(n);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex") ?? GetTexture("_BaseMap"); set => SetTexture("_MainTex", value); }
     }
 
     public class Texture : Object
@@ -155,8 +149,6 @@ namespace UnityEngine
     {
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount { get; private set; }
-        readonly bool linear;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
@@ -164,8 +156,6 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             format = textureFormat;
-            this.linear = linear;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
             pixels = new Color32[width * height];
         }
 
@@ -270,11 +260,6 @@ namespace UnityEngine
         readonly List<Vector2> uv0 = new List<Vector2>();
         readonly List<int> tris = new List<int>();
         public Rendering.IndexFormat indexFormat { get; set; }
-        public Vector3[] vertices { get => verts.ToArray(); set { verts.Clear(); verts.AddRange(value); } }
-        public Vector3[] normals { get => norms.ToArray(); set { norms.Clear(); norms.AddRange(value); } }
-        public Vector2[] uv { get => uv0.ToArray(); set { uv0.Clear(); uv0.AddRange(value); } }
-        public int[] triangles { get => tris.ToArray(); set { tris.Clear(); tris.AddRange(value); } }
-        public int vertexCount => verts.Count;
         public void SetVertices(List<Vector3> v) { verts.Clear(); verts.AddRange(v); }
         public void SetNormals(List<Vector3> n) { norms.Clear(); norms.AddRange(n); }
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) { uv0.Clear(); uv0.AddRange(u); } }
@@ -298,15 +283,12 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Behaviour
     {
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer { }
@@ -340,11 +322,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
 
         // 16-bit PCM RIFF/WAVE, as the music placeholders are.
         internal static AudioClip FromWav(byte[] b)
@@ -391,7 +368,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         bool playing;
         double startedAt;
 
@@ -417,7 +393,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static bool pause { get; set; }
-        public static float volume { get; set; } = 1f;
     }
 }
 
@@ -455,20 +430,13 @@ namespace UnityEngine.Rendering
             components.Add(c);
             return c;
         }
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault();
-            return component != null;
-        }
     }
 
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
         public float priority;
-        public float weight = 1f;
         public VolumeProfile sharedProfile;
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
     }
 
     public static class RenderPipeline

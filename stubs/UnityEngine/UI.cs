@@ -67,9 +67,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
     }
 
@@ -159,7 +156,6 @@ namespace UnityEngine.EventSystems
         static EventSystem currentValue;
         public static EventSystem current { get => currentValue; set => currentValue = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
 
         // Sends OnDeselect to the old selection and OnSelect to the new one.
         public void SetSelectedGameObject(GameObject selected)
@@ -188,7 +184,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetVerticesDirty() { }
-        public virtual void SetAllDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -202,9 +197,7 @@ namespace UnityEngine.UI
         public TextAnchor alignment { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
 
         // No font is rasterised here: glyphs are taken as 0.55 of the font size wide.
         public float preferredWidth
@@ -216,22 +209,16 @@ namespace UnityEngine.UI
                 return widest;
             }
         }
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * lineSpacing * 1.15f;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
 
     public struct Navigation
@@ -266,10 +253,6 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void Select()
-        {
-            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
-        }
     }
 
     public class Button : Selectable
@@ -308,8 +291,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(v);
             }
         }
-
-        public void SetValueWithoutNotify(float v) => current = Mathf.Clamp(v, minValue, maxValue);
 
         // A left or right move steps a tenth of the range (one for whole numbers).
         internal void Step(int sign) => value += sign * (wholeNumbers ? 1f : (maxValue - minValue) * 0.1f);
@@ -374,12 +355,8 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
-        public float flexibleWidth { get; set; } = -1;
         public float flexibleHeight { get; set; } = -1;
     }
 
