@@ -163,7 +163,8 @@ namespace NewLabyrinth
         {
             window = NewRect("Window " + title, parent);
             Center(window, size, Vector2.zero);
-            RectTransform body;
+            // The contents are kept inside the window's edges and below its title.
+            Vector2 offsetMin, offsetMax;
             if (Modern)
             {
                 window.gameObject.AddComponent<Image>().color = new Color(0.02f, 0.02f, 0.03f, 0.82f);
@@ -177,29 +178,29 @@ namespace NewLabyrinth
                 var divider = Divider(window, size.x * 0.6f);
                 divider.anchorMin = divider.anchorMax = divider.pivot = new Vector2(0.5f, 1f);
                 divider.anchoredPosition = new Vector2(0f, -116f);
-                body = NewRect("Content", window);
-                Stretch(body);
-                body.offsetMin = new Vector2(40f, 32f);
-                body.offsetMax = new Vector2(-40f, -136f);
-                return body;
+                (offsetMin, offsetMax) = (new Vector2(40f, 32f), new Vector2(-40f, -136f));
             }
-            var face = window.gameObject.AddComponent<Image>();
-            face.color = Face;
-            Bevel(face, true, 3f);
-            var bar = Panel(window, "Title Bar", TitleBar);
-            var br = bar.rectTransform;
-            br.anchorMin = new Vector2(0f, 1f);
-            br.anchorMax = Vector2.one;
-            br.pivot = new Vector2(0.5f, 1f);
-            br.sizeDelta = new Vector2(-12f, 44f);
-            br.anchoredPosition = new Vector2(0f, -6f);
-            var caption = Label(bar.transform, title, 26, TextAnchor.MiddleLeft, Color.white, FontStyle.Bold);
-            Stretch(caption.rectTransform, 0f);
-            caption.rectTransform.offsetMin = new Vector2(12f, 0f);
-            body = NewRect("Content", window);
+            else
+            {
+                var face = window.gameObject.AddComponent<Image>();
+                face.color = Face;
+                Bevel(face, true, 3f);
+                var bar = Panel(window, "Title Bar", TitleBar);
+                var br = bar.rectTransform;
+                br.anchorMin = new Vector2(0f, 1f);
+                br.anchorMax = Vector2.one;
+                br.pivot = new Vector2(0.5f, 1f);
+                br.sizeDelta = new Vector2(-12f, 44f);
+                br.anchoredPosition = new Vector2(0f, -6f);
+                var caption = Label(bar.transform, title, 26, TextAnchor.MiddleLeft, Color.white, FontStyle.Bold);
+                Stretch(caption.rectTransform, 0f);
+                caption.rectTransform.offsetMin = new Vector2(12f, 0f);
+                (offsetMin, offsetMax) = (new Vector2(16f, 16f), new Vector2(-16f, -62f));
+            }
+            var body = NewRect("Content", window);
             Stretch(body);
-            body.offsetMin = new Vector2(16f, 16f);
-            body.offsetMax = new Vector2(-16f, -62f);
+            body.offsetMin = offsetMin;
+            body.offsetMax = offsetMax;
             return body;
         }
 
