@@ -539,7 +539,7 @@ namespace NewLabyrinth
         /// <summary>A square walled off by the trail, or about to be.</summary>
         public bool IsBlocked(Node n)
             => TronMode && (trailLocked.Contains(n)
-                            || (!n.Equals(trailCurrent) && trailPending.TryGetValue(n, out float e)
+                            || (!n.Equals(Player.Node) && trailPending.TryGetValue(n, out float e)
                                 && e - Time.time < CatchDistance));
 
         private void UpdateTrail()

@@ -305,13 +305,30 @@ namespace NewLabyrinth.Tests
         {
             var game = Play.NewGame(GameMode.TronTrail);
             var start = game.Player.Node;
-            Assert.True(Play.Until(() => !game.Player.Node.Equals(start), 5f));
-            Assert.False(game.IsBlocked(start));
-            Assert.True(Play.Until(() => game.IsBlocked(start), MazeGame.TronLockDelay + 1f));
             bool trapped = false;
             game.PlayerTrapped += () => trapped = true;
-            Assert.True(Play.Until(() => trapped || game.MazeNumber > 1, 300f), "never boxed in");
-            if (!trapped) Assert.True(Play.Until(() => trapped, 300f), "never boxed in");
+            // A square locks TronLockDelay after it is first ridden; the player never rides back
+            // onto it after that, so a dead end whose way back is overdue traps him.
+            var firstRidden = new System.Collections.Generic.Dictionary<Node, float> { [start] = Time.time };
+            var at = start;
+            int maze = game.MazeNumber;
+            bool Ridden()
+            {
+                if (game.MazeNumber != maze) { maze = game.MazeNumber; firstRidden.Clear(); }
+                if (!game.Player.Node.Equals(at))
+                {
+                    at = game.Player.Node;
+                    if (firstRidden.TryGetValue(at, out float first))
+                        Assert.True(Time.time - first < MazeGame.TronLockDelay, $"rode back onto locked {at.Cell}");
+                    else firstRidden[at] = Time.time;
+                }
+                return trapped;
+            }
+            Assert.True(Play.Until(() => Ridden() | !at.Equals(start), 5f));
+            Assert.False(game.IsBlocked(start));
+            Assert.True(Play.Until(() => Ridden() | game.IsBlocked(start), MazeGame.TronLockDelay + 1f));
+            Assert.True(Play.Until(() => Ridden() || game.MazeNumber > 1, 300f), "never boxed in");
+            if (!trapped) Assert.True(Play.Until(Ridden, 300f), "never boxed in");
             Play.Frame();
             Assert.Contains("TRAPPED", Play.Look());
             Play.Click("Try Again");

@@ -170,8 +170,16 @@ namespace NewLabyrinth.Tests
         public void TheSupporterLinkOpensItsAddress()
         {
             Play.Title();
+            Play.Wait(2f);
             Play.Click("Ko-fi");
             Assert.Equal(new[] { "https://ko-fi.com/example-maker" }, Engine.OpenedUrls);
+            // The link takes no keyboard focus: an arrow brings the menu back, and Enter starts a maze.
+            Play.Key(Key.DownArrow);
+            Play.Frame();
+            Assert.Contains("> [NEW GAME]", Play.Look());
+            Play.Key(Key.Enter);
+            Assert.True(Play.Until(() => Play.Scene == "Game", 5f));
+            Assert.Single(Engine.OpenedUrls);
         }
 
         [Fact]

@@ -402,7 +402,7 @@ namespace UnityEngine.InputSystem.UI
     using UnityEngine.UI;
 
     // The input system's UI module: arrows and WASD move the selection, Enter and Space submit,
-    // and a click handed in by ScreenReader points at, selects and presses its control.
+    // and a click handed in by ScreenReader points at, selects (navigation allowing) and presses its control.
     public class InputSystemUIInputModule : BaseInputModule
     {
         internal static GameObject pendingClick;
@@ -466,7 +466,9 @@ namespace UnityEngine.InputSystem.UI
             }
             var sel = target.GetComponentInParent<Selectable>();
             if (sel == null || !sel.IsActive() || !sel.IsInteractable()) { es.SetSelectedGameObject(null); return; }
-            es.SetSelectedGameObject(sel.gameObject);
+            // A press elsewhere clears the selection; only a control that navigation reaches takes it.
+            if (sel.gameObject != es.currentSelectedGameObject)
+                es.SetSelectedGameObject(sel.navigation.mode == Navigation.Mode.None ? null : sel.gameObject);
             if (sel is Button b) b.Press();
         }
     }
