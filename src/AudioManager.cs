@@ -158,9 +158,10 @@ namespace NewLabyrinth
 
             // The wanted track number is 1-based and indexes tracks at wantedTrack - 1. PlayTrack
             // clamps it to 1..TrackCount, so the index stays in range. A wanted track whose clip
-            // failed to load never starts a switch, and the current track keeps playing.
-            if (wantedTrack != playingTrack && tracks[wantedTrack - 1] != null)
-                switching = true;
+            // failed to load never starts a switch and ends a running one, and the current track
+            // keeps playing.
+            if (wantedTrack != playingTrack)
+                switching = tracks[wantedTrack - 1] != null;
 
             if (switching)
             {

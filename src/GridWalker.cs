@@ -32,6 +32,8 @@ namespace NewLabyrinth
         protected float heightOffset;
 
         Coroutine walk;
+        // Set when a walk ends by itself, which can happen before StartCoroutine has returned.
+        bool walkEnded;
 
         // Time the last move ran past its end, credited to the next move.
         float carry;
@@ -69,7 +71,9 @@ namespace NewLabyrinth
         public void Begin()
         {
             Stop();
-            walk = StartCoroutine(Walk());
+            walkEnded = false;
+            var started = StartCoroutine(Walk());
+            if (!walkEnded) walk = started;
         }
 
         public void Stop()
@@ -117,7 +121,7 @@ namespace NewLabyrinth
             carry = 0f;
             for (; ; )
             {
-                if (!OnArrived()) { walk = null; yield break; }
+                if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
 
                 if (HasArrivalAction)
                 {
@@ -133,7 +137,7 @@ namespace NewLabyrinth
                     for (var step = Lift(target); step.MoveNext(); ) yield return step.Current;
                     // After a lift the walker has changed floor, so OnArrived is asked again for
                     // the new floor before a direction is chosen.
-                    if (!OnArrived()) { walk = null; yield break; }
+                    if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
                 }
 
                 int nd = ChooseDirection();
@@ -168,14 +172,14 @@ namespace NewLabyrinth
                     {
                         // OnArrived runs before the arc, as at any stop, so a subclass can still
                         // end the walk at this cell.
-                        if (!OnArrived()) { walk = null; yield break; }
+                        if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
 
                         for (var step = Arc(ndx, delta == 1 ? 1f : -1f, 1.5f); step.MoveNext(); ) yield return step.Current;
                     }
                     else
                     {
                         for (var step = Approach(Center(Cell), delta == 0); step.MoveNext(); ) yield return step.Current;
-                        if (!OnArrived()) { walk = null; yield break; }
+                        if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
 
                         // Approach sets lateDir to -1 on every call, so a value from an earlier
                         // step never carries over.

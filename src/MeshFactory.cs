@@ -451,9 +451,9 @@ namespace NewLabyrinth
             for (int i = 0; i < px.Length; i++)
             {
                 Color32 c = px[i];
-                // Luminance is inverted, so dark texels count as high. Mortar lines on a bright
+                // Bright texels count as high and dark ones as low. Dark mortar lines on a bright
                 // brick therefore read as grooves.
-                lum[i] = 1f - (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) / 255f;  // height
+                lum[i] = (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) / 255f;  // height
             }
             Color32[] nm = new Color32[w * h];
             for (int yy = 0; yy < h; yy++)

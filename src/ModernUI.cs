@@ -400,16 +400,16 @@ namespace NewLabyrinth
         CanvasGroup group;
         RectTransform rect;
         Vector2 target;
+        bool hasTarget;
         float t;
 
         void OnEnable()
         {
             group = GetComponent<CanvasGroup>();
             rect = (RectTransform)transform;
-            // The rest position is captured only when t is 0: the first enable, or an enable
-            // before any Update has run. Later enables keep the first target instead of taking an
-            // offset position mid-slide.
-            if (t == 0f) target = rect.anchoredPosition;
+            // The rest position is captured only on the first enable. Later enables keep that
+            // target instead of taking an offset position mid-slide or from Step(0).
+            if (!hasTarget) { target = rect.anchoredPosition; hasTarget = true; }
             t = 0f;
             Step(0f);
         }

@@ -368,7 +368,7 @@ namespace NewLabyrinth
                             BroadcastLobby();
                         }
                     }
-                    else if (Connected)
+                    else if (Connected && from == server)
                     {
                         Leave();
                         Disconnected?.Invoke("Lost the connection to the host.");

@@ -102,8 +102,8 @@ namespace NewLabyrinth
             else if (until > 0)
             {
                 // Rounds up so the display reads 3, 2, 1: with 2.4 s left it shows 3, with 0.3 s
-                // it shows 1.
-                countdown.text = Mathf.CeilToInt(until).ToString();
+                // it shows 1. The 0.2 s before three seconds remain show 3 as well.
+                countdown.text = Mathf.Min(3, Mathf.CeilToInt(until)).ToString();
             }
             else
             {

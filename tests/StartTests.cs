@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -159,10 +160,20 @@ namespace NewLabyrinth.Tests
                 Assert.Contains("Labyrinth Size", look);
                 Play.Key(Key.Escape);
                 Assert.Contains("Quit Game", Play.Look());
+
+                // Back to the modern look while Options is open: the title hides at once, and its
+                // heading still comes to rest where it was placed once shown.
+                Play.Click("Options");
+                Play.Wait(1f);
+                Play.Key(Key.Enter);
+                Assert.False(GameSettings.IsOldSchool);
+                Play.Key(Key.Escape);
             }
             finally { GameSettings.Mode = GraphicsMode.Modern; }
             Play.Wait(2f);
             Assert.Contains("QUIT GAME", Play.Look());
+            var heading = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Single(t => t.text == "New Labyrinth 3D");
+            Assert.Equal(new Vector2(0, 230), heading.rectTransform.anchoredPosition);
             Assert.Empty(Engine.Errors);
         }
 
