@@ -129,7 +129,7 @@ namespace NewLabyrinth
         {
             Ensure();
             int track = GameSettings.MusicTrack;
-            if (track == 0)
+            if (track == GameSettings.RandomTrack)
             {
                 int trackCount = instance.tracks.Length;
                 // The track to avoid is the wanted one, not the one playing, so two quick calls in

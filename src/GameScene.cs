@@ -57,7 +57,7 @@ namespace NewLabyrinth
             AudioManager.Ensure();
             // A non-zero track starts once here for the whole session; track 0 is restarted on
             // every maze in OnMazeStarted instead.
-            if (GameSettings.MusicTrack != 0) AudioManager.PlayMazeTrack();
+            if (GameSettings.MusicTrack != GameSettings.RandomTrack) AudioManager.PlayMazeTrack();
 
             // Events are subscribed before the HUD is built, so the handlers must not be raised
             // before Start returns or they would touch labels that are still null.
@@ -559,7 +559,7 @@ namespace NewLabyrinth
 
         void OnMazeStarted()
         {
-            if (GameSettings.MusicTrack == 0) AudioManager.PlayMazeTrack();
+            if (GameSettings.MusicTrack == GameSettings.RandomTrack) AudioManager.PlayMazeTrack();
             message.text = "";
             victory.Hide();
             mazeCounter.text = game.Endless

@@ -32,7 +32,7 @@ namespace NewLabyrinth
         {
             get { Load(); return musicTrack; }
             // 0 is RandomTrack, so only 0 to 6 are ever stored.
-            set { Load(); musicTrack = Mathf.Clamp(value, 0, 6); Save(); }
+            set { Load(); musicTrack = Mathf.Clamp(value, RandomTrack, AudioManager.TrackCount); Save(); }
         }
 
         // temporarily change size/rats/floors/mode without saving them
@@ -150,7 +150,7 @@ namespace NewLabyrinth
             sfxVolume = PlayerPrefs.GetFloat("nl3d.sfxVolume", 0.85f);
             gameMode = GameMode.Normal; // rule variants are chosen per game, never saved
             floors = Mathf.Clamp(PlayerPrefs.GetInt("nl3d.floors", 1), 1, MaxFloors);
-            musicTrack = Mathf.Clamp(PlayerPrefs.GetInt("nl3d.musicTrack", 6), 0, 6);
+            musicTrack = Mathf.Clamp(PlayerPrefs.GetInt("nl3d.musicTrack", AudioManager.TitleTrack), RandomTrack, AudioManager.TrackCount);
         }
 
         static void Save()

@@ -835,12 +835,12 @@ namespace NewLabyrinth
             torchLights = 0;
 
             var wallMat = Track(TextureLibrary.SurfaceMaterial(
-                TextureLibrary.Surface(GameSettings.WallTexture, "res:wall"), old));
+                TextureLibrary.Surface(GameSettings.WallTexture, GameSettings.DefaultWall), old));
             wallMaterial = wallMat;
             var floorMat = Track(TextureLibrary.SurfaceMaterial(
-                TextureLibrary.Surface(GameSettings.FloorTexture, "res:floor"), old));
+                TextureLibrary.Surface(GameSettings.FloorTexture, GameSettings.DefaultFloor), old));
             var ceilingMat = Track(TextureLibrary.SurfaceMaterial(
-                TextureLibrary.Surface(GameSettings.CeilingTexture, "res:ceiling"), old));
+                TextureLibrary.Surface(GameSettings.CeilingTexture, GameSettings.DefaultCeiling), old));
             var openGlMat = Track(TextureLibrary.SurfaceMaterial(
                 TextureLibrary.Sprite("openglwall"), old));
 

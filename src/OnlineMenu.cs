@@ -89,7 +89,7 @@ namespace NewLabyrinth
             UIKit.Column(connect, 16, TextAnchor.UpperCenter);
             nameInput = Field(connect, "Your Name", PlayerPrefs.GetString("nl3d.netName", "Player"), 16);
             addressInput = Field(connect, "Host Address", PlayerPrefs.GetString("nl3d.netAddress", "127.0.0.1"), 64);
-            portInput = Field(connect, "Port", PlayerPrefs.GetInt("nl3d.netPort", 7777).ToString(), 5);
+            portInput = Field(connect, "Port", PlayerPrefs.GetInt("nl3d.netPort", NetRace.DefaultPort).ToString(), 5);
             // IntegerNumber still allows a minus sign and values above 65535, which Port()
             // catches.
             portInput.contentType = InputField.ContentType.IntegerNumber;
@@ -168,7 +168,7 @@ namespace NewLabyrinth
         /// Accepts only 1 to 65535; empty, non-numeric or out-of-range text falls back to 7777, so
         /// "70000" or "0" both give 7777.
         /// </summary>
-        int Port() => int.TryParse(portInput.text, out var p) && p > 0 && p < 65536 ? p : 7777;
+        int Port() => int.TryParse(portInput.text, out var p) && p > 0 && p < 65536 ? p : NetRace.DefaultPort;
 
         void Remember()
         {
@@ -235,8 +235,7 @@ namespace NewLabyrinth
             var sb = new StringBuilder();
             for (int i = 0; i < net.Players.Count; i++)
                 sb.AppendLine(i == 0 ? net.Players[i] + "  (host)" : net.Players[i]);
-            // The player cap is written as a fixed 16 here.
-            sb.Append($"\n{net.Players.Count} / {16} players");
+            sb.Append($"\n{net.Players.Count} / {NetRace.MaxPlayers} players");
             playersText.text = sb.ToString();
             startButton.gameObject.SetActive(net.IsHost);
             optionsButton.gameObject.SetActive(net.IsHost);

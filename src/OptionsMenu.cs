@@ -94,7 +94,7 @@ namespace NewLabyrinth
             // Closing forgets the row, so the next open starts on the first control.
             lastRow = null;
             // The menu track returns the instant the window closes.
-            AudioManager.PlayTrack(6);
+            AudioManager.PlayTrack(AudioManager.TitleTrack);
             gameObject.SetActive(false);
             onClose?.Invoke();
         }
@@ -122,7 +122,7 @@ namespace NewLabyrinth
                 StepSize);
             Selector(window, "Floors",
                 () => GameSettings.Floors == 1 ? "1 floor" : $"{GameSettings.Floors} floors",
-                step => GameSettings.Floors = (GameSettings.Floors - 1 + step + 5) % 5 + 1);
+                step => GameSettings.Floors = (GameSettings.Floors - 1 + step + GameSettings.MaxFloors) % GameSettings.MaxFloors + 1);
 
             Selector(window, "Music Track", TrackName, StepTrack);
             Selector(window, "Rats", () => GameSettings.RatCount.ToString(), step =>
@@ -170,7 +170,7 @@ namespace NewLabyrinth
             CycleRow(window, "Labyrinth Size",
                 () => $"{GameSettings.MazeSize} × {GameSettings.MazeSize}", StepSize);
             CycleRow(window, "Floors", () => GameSettings.Floors.ToString(),
-                step => GameSettings.Floors = (GameSettings.Floors - 1 + step + 5) % 5 + 1);
+                step => GameSettings.Floors = (GameSettings.Floors - 1 + step + GameSettings.MaxFloors) % GameSettings.MaxFloors + 1);
 
             CycleRow(window, "Music Track", TrackName, StepTrack);
             // Rats: a step list over the allowed counts.
@@ -326,7 +326,7 @@ namespace NewLabyrinth
                 valueText.text = Shorten(TextureLibrary.Label(get()), 22).ToUpperInvariant();
                 // Unresolvable keys fall back to "res:wall" for display only. The stored setting
                 // is left unchanged.
-                var surface = TextureLibrary.Surface(get(), "res:wall");
+                var surface = TextureLibrary.Surface(get(), GameSettings.DefaultWall);
                 preview.texture = HueCycle.Applies(surface) ? HueCycle.For(surface) : surface;
             };
             Action<int> step = s =>
@@ -459,7 +459,7 @@ namespace NewLabyrinth
         /// off the end of the list, wrapping both ways.</summary>
         private static string TrackName()
         {
-            return GameSettings.MusicTrack == 0 ? "Random" : $"Track {GameSettings.MusicTrack}";
+            return GameSettings.MusicTrack == GameSettings.RandomTrack ? "Random" : $"Track {GameSettings.MusicTrack}";
         }
 
         /// <summary>MusicTrack 0 means random; 1..N pin a track. Changing the setting
@@ -469,11 +469,11 @@ namespace NewLabyrinth
             int count = 7;
             // Track numbers 1..6 map to indices 0..5 and Random (0) maps to index 6, the last
             // slot. Random therefore sits one step past track 6 and one step before track 1.
-            int current = GameSettings.MusicTrack == 0 ? count - 1 : GameSettings.MusicTrack - 1;
+            int current = GameSettings.MusicTrack == GameSettings.RandomTrack ? count - 1 : GameSettings.MusicTrack - 1;
             current = (current + step + count) % count;
             // Index 6 maps back to 0 (Random), and any other index i becomes track i + 1. From
             // track 6 with step +1: (5 + 1 + 7) % 7 = 6, which gives Random.
-            GameSettings.MusicTrack = current == count - 1 ? 0 : current + 1;
+            GameSettings.MusicTrack = current == count - 1 ? GameSettings.RandomTrack : current + 1;
             // Play the choice right away.
             AudioManager.PlayMazeTrack();
         }
@@ -483,7 +483,7 @@ namespace NewLabyrinth
             var sizes = new List<int>(GameSettings.MazeSizes);
             // The list is copied first so removing the 5 never changes GameSettings.MazeSizes
             // itself.
-            if (GameSettings.HorrorMode) sizes.Remove(5); // horror has no 5×5 option
+            if (GameSettings.HorrorMode) sizes.Remove(GameSettings.TinySize); // horror has no 5×5 option
             // A current size missing from the list, such as 5 while horror is on, counts as index
             // 0, so the next step always lands on a size the list allows.
             int i = Mathf.Max(0, sizes.IndexOf(GameSettings.MazeSize));
@@ -560,7 +560,7 @@ namespace NewLabyrinth
             Action refresh = () =>
             {
                 valueText.text = Shorten(TextureLibrary.Label(get()), 26);
-                var surface = TextureLibrary.Surface(get(), "res:wall");
+                var surface = TextureLibrary.Surface(get(), GameSettings.DefaultWall);
                 preview.texture = HueCycle.Applies(surface) ? HueCycle.For(surface) : surface;
             };
             Action<int> step = s =>

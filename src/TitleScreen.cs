@@ -39,7 +39,7 @@ namespace NewLabyrinth
             Time.timeScale = 1f;
             UIKit.EnsureEventSystem();
             AudioManager.Ensure();
-            AudioManager.PlayTrack(6); // menu
+            AudioManager.PlayTrack(AudioManager.TitleTrack); // menu
 
             // Background maze: no player, sweeping camera, rats and scenery on.
             attract = new GameObject("Attract Maze").AddComponent<MazeGame>();
