@@ -348,8 +348,8 @@ namespace NewLabyrinth
                     TimeLeft += LastBonus + LastSpeedBonus;
                     TimeBonus?.Invoke(LastBonus + LastSpeedBonus);
                 }
-                // CatchDistance is used here as a pause in seconds before the maze sinks.
-                yield return new WaitForSeconds(CatchDistance);
+                // A short pause before the maze sinks.
+                yield return new WaitForSeconds(1.2f);
                 AudioManager.Play(Sfx.Rise);
                 yield return Grow(1f, 0f);
                 yield return new WaitForSeconds(0.4f);
@@ -540,7 +540,7 @@ namespace NewLabyrinth
         public bool IsBlocked(Node n)
             => TronMode && (trailLocked.Contains(n)
                             || (!n.Equals(Player.Node) && trailPending.TryGetValue(n, out float e)
-                                && e - Time.time < CatchDistance));
+                                && e - Time.time < 1.2f));
 
         private void UpdateTrail()
         {
@@ -1071,7 +1071,7 @@ namespace NewLabyrinth
             if (old)
             {
                 if (!sonarMode) RetroLight.Add(pivot.gameObject,
-                    new Color(1.0f, 0.9f, 0.35f), LiftHoleHalf, 4f);
+                    new Color(1.0f, 0.9f, 0.35f), 0.8f, 4f);
                 return pivot.gameObject;
             }
             glow.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 100f, 0f);
@@ -1098,7 +1098,7 @@ namespace NewLabyrinth
             growables.Add((pivot, Vector3.one));
             if (old)
             {
-                RetroLight.Add(pivot.gameObject, new Color(1f, 0.8f, 0.3f), WallHeight * 0.3f, 3f);
+                RetroLight.Add(pivot.gameObject, new Color(1f, 0.8f, 0.3f), 0.6f, 3f);
                 return pivot.gameObject;
             }
             glow.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 120f, 0f);
@@ -1116,7 +1116,7 @@ namespace NewLabyrinth
         {
             var pivot = new GameObject("OpenGL Logo").transform;
             pivot.SetParent(levelRoot, false);
-            pivot.position = CellCenter(at.Cell, at.Floor) + Vector3.up * LiftHoleHalf;
+            pivot.position = CellCenter(at.Cell, at.Floor) + Vector3.up * 0.8f;
             SpriteObject("Logo", pivot, TextureLibrary.Sprite("opengl"),
                          width: 2f, pivotY: 0.5f,
                          lit: false, glow: 1.6f, old: old);
@@ -1172,7 +1172,7 @@ namespace NewLabyrinth
                 beacon.transform.localPosition = Vector3.up * WallHeight;
                 if (old)
                 {
-                    RetroLight.Add(beacon, new Color(1f, 0.82f, 0.4f), WallHeight * 0.45f,
+                    RetroLight.Add(beacon, new Color(1f, 0.82f, 0.4f), 0.9f,
                                    LiftBeaconRange).Priority = true;
                     return;
                 }
