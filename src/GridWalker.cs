@@ -140,9 +140,9 @@ namespace NewLabyrinth
                     if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
                 }
 
-                int nd = ChooseDirection();
-                if (nd != Dir)
-                    for (var step = Turn(nd); step.MoveNext(); ) yield return step.Current;
+                int newDir = ChooseDirection();
+                if (newDir != Dir)
+                    for (var step = Turn(newDir); step.MoveNext(); ) yield return step.Current;
 
                 // Leave the tile: half a step from the centre to the opening.
                 for (var step = HalfStep(LeavePoint()); step.MoveNext(); ) yield return step.Current;
@@ -159,22 +159,22 @@ namespace NewLabyrinth
                         break; // arrival decides the destination
                     }
 
-                    int ndx = ChooseDirection();
-                    // Delta is the turn in quarter turns clockwise, kept in 0..3 even when ndx is
-                    // less than Dir. For example, with Dir 0 and ndx 3, (3 % 4 + 4) % 4 = 3, which
-                    // is a left turn.
-                    int delta = ((ndx - Dir) % 4 + 4) % 4;
+                    int nextDir = ChooseDirection();
+                    // Delta is the turn in quarter turns clockwise, kept in 0..3 even when nextDir
+                    // is less than Dir. For example, with Dir 0 and nextDir 3, (3 % 4 + 4) % 4 = 3,
+                    // which is a left turn.
+                    int delta = ((nextDir - Dir) % 4 + 4) % 4;
 
                     // A side turn that does not lead into a portal is taken along
                     // an arc through the cell instead of stopping at its centre.
-                    bool portal = game.PortalExit(Floor, Cell, ndx, out _, out _, out _);
+                    bool portal = game.PortalExit(Floor, Cell, nextDir, out _, out _, out _);
                     if ((delta == 1 || delta == 3) && !portal)
                     {
                         // OnArrived runs before the arc, as at any stop, so a subclass can still
                         // end the walk at this cell.
                         if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
 
-                        for (var step = Arc(ndx, delta == 1 ? 1f : -1f, 1.5f); step.MoveNext(); ) yield return step.Current;
+                        for (var step = Arc(nextDir, delta == 1 ? 1f : -1f, 1.5f); step.MoveNext(); ) yield return step.Current;
                     }
                     else
                     {
@@ -201,7 +201,7 @@ namespace NewLabyrinth
                                 for (var step = Arc(lateDir, lateDelta == 1 ? 1f : -1f, lateRemaining); step.MoveNext(); ) yield return step.Current;
                         }
                         else if (delta != 0)
-                            for (var step = Turn(ndx); step.MoveNext(); ) yield return step.Current;
+                            for (var step = Turn(nextDir); step.MoveNext(); ) yield return step.Current;
 
                         for (var step = HalfStep(LeavePoint()); step.MoveNext(); ) yield return step.Current;
                     }

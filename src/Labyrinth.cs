@@ -78,17 +78,17 @@ namespace NewLabyrinth
             if (portal) return GeneratePortal(size, floorCount, rng, attempt);
 
             var labyrinth = new Labyrinth(size, Mathf.Max(1, floorCount));
-            double pLoop = tron ? 0.92 : 0.85;
-            double pDiagonal = tron ? 0.01 : 0.02;
+            double deadEndShare = tron ? 0.92 : 0.85;
+            double extraOpenings = tron ? 0.01 : 0.02;
 
             // A single floor needs no sections and no lifts.
             if (labyrinth.FloorCount == 1 && !portal)
             {
                 labyrinth.Floors[0] = Maze.GenerateInteresting(size, rng, out var start, out var goal);
-                if (tron) labyrinth.Floors[0].Braid(rng, pLoop, pDiagonal, goal);
+                if (tron) labyrinth.Floors[0].Braid(rng, deadEndShare, extraOpenings, goal);
                 if (horror)
                 {
-                    labyrinth.Floors[0].Braid(rng, pLoop, pDiagonal);
+                    labyrinth.Floors[0].Braid(rng, deadEndShare, extraOpenings);
                     start = OuterCell(labyrinth.Floors[0], size, rng);
                     goal = FarDeadEnd(labyrinth.Floors[0], start, rng);
                 }
@@ -108,7 +108,7 @@ namespace NewLabyrinth
             {
                 regions[floor] = Maze.Partition(size, sections, rng);
                 labyrinth.Floors[floor] = Maze.GenerateInRegions(size, regions[floor], sections, rng, 0.55 + 0.35 * rng.NextDouble());
-                if (horror || tron) labyrinth.Floors[floor].Braid(rng, pLoop, pDiagonal, region: regions[floor]);
+                if (horror || tron) labyrinth.Floors[floor].Braid(rng, deadEndShare, extraOpenings, region: regions[floor]);
             }
 
             labyrinth.Start = horror

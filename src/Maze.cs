@@ -372,7 +372,7 @@ namespace NewLabyrinth
                 // Try several dead ends far from the start as goal candidates.
                 for (int pair = 0; pair < 10; pair++)
                 {
-                    Vector2Int aa = a;
+                    Vector2Int goalCandidate = a;
                     for (int t = 0; t < 60; t++)
                     {
                         var c = new Vector2Int(rng.Next(size), rng.Next(size));
@@ -380,17 +380,17 @@ namespace NewLabyrinth
                         // example, with needed = 50, only dead ends at a distance of 30 or more
                         // qualify.
                         if (da[c.x, c.y] < needed * 0.6f || maze.OpenCount(c) != 1) continue;
-                        aa = c;
+                        goalCandidate = c;
                         break;
                     }
                     // No qualifying dead end was found in 60 random draws.
-                    if (aa == a) continue;
+                    if (goalCandidate == a) continue;
 
-                    var main = maze.Path(a, aa);
+                    var main = maze.Path(a, goalCandidate);
                     // Branching plus 0.35 per path cell. For example, a branch score of 40 with a
                     // 50-cell path scores 40 + 17.5 = 57.5.
                     float score = maze.BranchScore(main) + main.Count * 0.35f;
-                    if (score > bestScore) { bestScore = score; best = maze; start = a; goal = aa; }
+                    if (score > bestScore) { bestScore = score; best = maze; start = a; goal = goalCandidate; }
                 }
             }
 

@@ -58,15 +58,15 @@ namespace NewLabyrinth
             }
 
             // Two identical quads, one per side, so either face can carry its own texture.
-            void Wall(Vector3Int key, Vector3 a, Vector3 n)
+            void Wall(Vector3Int key, Vector3 a, Vector3 b)
             {
                 // A skipped key drops both sides of that wall, which lets moving walls be built
                 // separately by BuildWallSegments without doubling up.
                 if (skip != null && skip.Contains(key)) return;
-                Vector3 along = (n - a).normalized;
+                Vector3 along = (b - a).normalized;
                 Vector3 normal = Vector3.Cross(Vector3.up, along);
-                Face(Pick(key, 0), a, n, normal, height);
-                Face(Pick(key, 1), a, n, -normal, height);
+                Face(Pick(key, 0), a, b, normal, height);
+                Face(Pick(key, 1), a, b, -normal, height);
             }
 
             for (int x = 0; x < maze.Width; x++)
@@ -235,11 +235,11 @@ namespace NewLabyrinth
                     if (isNarrow)
                     {
                         // Narrow hole: surface around a centred square opening.
-                        float c = (z + 0.5f) * cell, pcz = (x + 0.5f) * cell, e0 = z * cell, e1 = (z + 1) * cell;
+                        float c = (z + 0.5f) * cell, bandCentre = (x + 0.5f) * cell, e0 = z * cell, e1 = (z + 1) * cell;
                         Rect(e0, x0, c - holeHalf, x1);
                         Rect(c + holeHalf, x0, e1, x1);
-                        Rect(c - holeHalf, x0, c + holeHalf, pcz - holeHalf);
-                        Rect(c - holeHalf, pcz + holeHalf, c + holeHalf, x1);
+                        Rect(c - holeHalf, x0, c + holeHalf, bandCentre - holeHalf);
+                        Rect(c - holeHalf, bandCentre + holeHalf, c + holeHalf, x1);
                     }
                     // A full hole emits nothing for its own cell, so resetting `from` past it
                     // leaves the whole cell open.

@@ -85,8 +85,8 @@ namespace NewLabyrinth
         public static Sprite Chevron => chevron ? chevron : chevron = Make(64, (x, y) =>
         {
             Vector2 p = new Vector2(x, y);
-            float d = Mathf.Min(Dp(new Vector2(.15f, .3f), new Vector2(.5f, .72f), p),
-                                Dp(new Vector2(.85f, .3f), new Vector2(.5f, .72f), p));
+            float d = Mathf.Min(SegmentDistance(new Vector2(.15f, .3f), new Vector2(.5f, .72f), p),
+                                SegmentDistance(new Vector2(.85f, .3f), new Vector2(.5f, .72f), p));
             // Two segments meet at (0.5, 0.72) and form a "^" shape. Pixels within 0.07 of either
             // segment are opaque, and the × 64 gives a roughly one-pixel edge at 64 px.
             return Mathf.Clamp01((0.07f - d) * 64f);
@@ -111,7 +111,7 @@ namespace NewLabyrinth
             return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(.5f, .5f), 100f);
         }
 
-        static float Dp(Vector2 a, Vector2 b, Vector2 p)
+        static float SegmentDistance(Vector2 a, Vector2 b, Vector2 p)
         {
             var ap = p - a;
             var ab = b - a;
