@@ -889,15 +889,12 @@ namespace NewLabyrinth
 
                 var skip = new HashSet<Vector3Int>(Level.SeeThroughOn(f));
                 if (KeysMode && f == Level.GoalFloor) skip.Add(doorKey);
-                (Mesh brick, Mesh signs, Mesh white) wallMeshPair =
+                var (brick, signs, white) =
                     PortalMode ? MeshFactory.BuildWalls(Level.Floors[f], CellSize, WallHeight,
                                                         wallSalt + f, RareWallChance, skip,
                                                         (c, d) => Level.IsWhite(f, c, d))
                                : MeshFactory.BuildWalls(Level.Floors[f], CellSize, WallHeight,
                                                         wallSalt + f, RareWallChance, skip);
-                var brick = wallMeshPair.brick;
-                var signs = wallMeshPair.signs;
-                var white = wallMeshPair.white;
                 var brickObj = MeshFactory.Renderable("Brick", wrapper, brick, wallMat, shadow: true);
                 var logoObj = MeshFactory.Renderable("OpenGL", wrapper, signs, openGlMat, shadow: true);
                 if (white != null) MeshFactory.Renderable("White Panels", wrapper, white, whitePanel, shadow: true);
@@ -1062,7 +1059,7 @@ namespace NewLabyrinth
             pivot.position = CellCenter(at.Cell, at.Floor) + Vector3.up * EyeHeight;
             var tex = TextureLibrary.Sprite("smiley");
             if (fake) tex = ProcArt.SadSmiley(tex);
-            var glow = SpriteObject("Face", pivot, tex,
+            var sprite = SpriteObject("Face", pivot, tex,
                                     width: CellSize / 3f, pivotY: 0.5f,
                                     lit: false, glow: 2.2f, old: old);
             growables.Add((pivot, Vector3.one));
@@ -1074,7 +1071,7 @@ namespace NewLabyrinth
                     new Color(1.0f, 0.9f, 0.35f), 0.8f, 4f);
                 return pivot.gameObject;
             }
-            glow.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 100f, 0f);
+            sprite.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 100f, 0f);
             if (sonarMode) return pivot.gameObject;
             var light = new GameObject("Glow").AddComponent<Light>();
             light.transform.SetParent(pivot, false);
@@ -1091,7 +1088,7 @@ namespace NewLabyrinth
             var pivot = new GameObject("Key").transform;
             pivot.SetParent(levelRoot, false);
             pivot.position = CellCenter(at.Cell, at.Floor) + Vector3.up * 0.85f;
-            var glow = SpriteObject("Key", pivot, ProcArt.Key(),
+            var sprite = SpriteObject("Key", pivot, ProcArt.Key(),
                                     width: 0.7f, pivotY: 0.5f,
                                     lit: false, glow: 2f, old: old);
             pivot.gameObject.AddComponent<RollWithCamera>(); // always turn to the player
@@ -1101,7 +1098,7 @@ namespace NewLabyrinth
                 RetroLight.Add(pivot.gameObject, new Color(1f, 0.8f, 0.3f), 0.6f, 3f);
                 return pivot.gameObject;
             }
-            glow.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 120f, 0f);
+            sprite.AddComponent<Spinner>().DegreesPerSecond = new Vector3(0f, 120f, 0f);
             var light = new GameObject("Glow").AddComponent<Light>();
             light.transform.SetParent(pivot, false);
             light.type = LightType.Point;
@@ -1209,8 +1206,8 @@ namespace NewLabyrinth
             var face = new GameObject("Billboard").transform;
             face.SetParent(pivot, false);
             face.gameObject.AddComponent<Billboard>();
-            var glow = MeshFactory.Renderable("Sprite", face, mesh, mat, shadow: !old);
-            pivot.gameObject.AddComponent<Rat>().Init(this, at, glow.transform, !old);
+            var sprite = MeshFactory.Renderable("Sprite", face, mesh, mat, shadow: !old);
+            pivot.gameObject.AddComponent<Rat>().Init(this, at, sprite.transform, !old);
             growables.Add((pivot, Vector3.one));
         }
 
@@ -1412,10 +1409,9 @@ namespace NewLabyrinth
                 }
             }
 
-            const float T = ShiftAnimTime;
-            for (float t = 0f; t < T; t += Time.deltaTime)
+            for (float t = 0f; t < ShiftAnimTime; t += Time.deltaTime)
             {
-                float e = t / T;
+                float e = t / ShiftAnimTime;
                 foreach (var (tr, rising) in temps)
                     tr.localScale = new Vector3(1f,
                         Mathf.Max(0.001f, rising ? e : 1f - e), 1f);

@@ -474,9 +474,8 @@ namespace NewLabyrinth
             }
             // The texture is created as linear so the stored vectors are not gamma-converted when
             // sampled.
-            Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, true, linear: true) { name = src.name + "_normal" };
-            tex.wrapMode = TextureWrapMode.Repeat;
-            cached = tex;
+            cached = new Texture2D(w, h, TextureFormat.RGBA32, true, linear: true) { name = src.name + "_normal" };
+            cached.wrapMode = TextureWrapMode.Repeat;
             cached.SetPixels32(nm);
             // makeNoLongerReadable frees the CPU copy. The result cannot be read back afterwards.
             cached.Apply(updateMipmaps: true, makeNoLongerReadable: true);  // without mipmaps the angled-view normals shimmer from aliasing

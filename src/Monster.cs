@@ -159,9 +159,8 @@ namespace NewLabyrinth
                     c[y * w + x] = new Color32(shade, shade, (byte)(shade + 2), (byte)(inside ? 255 : 0));
                 }
             }
-            var tex = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "MonsterSilhouette" };
-            tex.wrapMode = TextureWrapMode.Clamp;
-            silhouette = tex;
+            silhouette = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "MonsterSilhouette" };
+            silhouette.wrapMode = TextureWrapMode.Clamp;
             silhouette.SetPixels32(c);
             // Apply(true) builds the mipmaps that the true in the constructor asked for.
             silhouette.Apply(true);
@@ -181,9 +180,8 @@ namespace NewLabyrinth
                     // Two round eyes of radius 5.5 pixels, centred at x 18 and x 46.
                     c[y * w + x] = new Color32(255, 255, 255, (byte)(d < 5.5f ? 255 : 0));
                 }
-            var tex = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "MonsterEyes" };
-            tex.wrapMode = TextureWrapMode.Clamp;
-            eyes = tex;
+            eyes = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "MonsterEyes" };
+            eyes.wrapMode = TextureWrapMode.Clamp;
             eyes.SetPixels32(c);
             eyes.Apply(true);
             return eyes;

@@ -50,8 +50,8 @@ namespace NewLabyrinth
             // When connected as a client nothing is selected and the focus fallback is null,
             // because a client's lobby has no Start button to land on.
             var selected = net != null && net.Connected
-                ? (net.IsHost ? (Selectable)startButton : null)
-                : (Selectable)hostButton;
+                ? (net.IsHost ? startButton : null)
+                : hostButton;
             UIKit.Select(selected?.gameObject);
             MenuFocus.Fallback = net != null && net.Connected
                 ? (net.IsHost ? startButton.gameObject : null)

@@ -141,7 +141,7 @@ namespace NewLabyrinth
         void Refresh()
         {
             StringBuilder builder = new StringBuilder();
-            bool endless = net.Rules.Item1 == GameMode.Endless;
+            bool endless = net.Rules.mode == GameMode.Endless;
             var list = new System.Collections.Generic.List<NetRace.Standing>(net.Standings);
             // Unplaced entries (Place 0) sort as 999, so they fall below every ranked player
             // instead of at the top.

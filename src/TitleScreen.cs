@@ -109,7 +109,7 @@ namespace NewLabyrinth
             // With Options open above the lobby, the lobby stays hidden; closing Options will show
             // it again.
             if (lobbyOpen && !optionsOpen) { OpenOnline(); }
-            attract.Restart(); // fresh maze under the new port settings
+            attract.Restart(); // fresh maze under the new look
             // The snapshot is taken again after the restart so closing Options does not restart
             // the maze a second time.
             settingsSnapshot = Snapshot();
