@@ -191,19 +191,20 @@ namespace NewLabyrinth
                 // Vertical speed is squashed to 60% so the burst spreads wider than tall.
                 float angle = UnityEngine.Random.value * Mathf.PI * 2f;
                 float speed = UnityEngine.Random.Range(180f, 520f);
-                sparks.Add(new Spark
+                var spark = new Spark
                 {
                     r = img.rectTransform,
                     img = img,
                     velocity = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle) * 0.6f) * speed,
                     size = UnityEngine.Random.Range(6f, 16f),
                     delay = UnityEngine.Random.Range(0.1f, 0.35f)
-                });
+                };
+                sparks.Add(spark);
                 // Anchored at the centre and started at the headline's height, matching the origin
                 // UpdateBurst moves from.
-                sparks[sparks.Count - 1].r.anchorMin = sparks[sparks.Count - 1].r.anchorMax = new Vector2(0.5f, 0.5f);
-                sparks[sparks.Count - 1].r.sizeDelta = Vector2.one * sparks[sparks.Count - 1].size;
-                sparks[sparks.Count - 1].r.anchoredPosition = new Vector2(0, 110);
+                spark.r.anchorMin = spark.r.anchorMax = new Vector2(0.5f, 0.5f);
+                spark.r.sizeDelta = Vector2.one * spark.size;
+                spark.r.anchoredPosition = new Vector2(0, 110);
                 img.color = new Color(1, 1, 1, 0);
             }
             return sparks;
