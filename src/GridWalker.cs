@@ -16,7 +16,7 @@ namespace NewLabyrinth
         public int Floor { get; protected set; }
         public Node Node => new Node(Cell, Floor);
 
-        public bool IsWalking => walk != null;
+        public bool IsWalking => walk != null && !walkEnded;
         public bool IsTurning { get; private set; }
 
         protected MazeGame game;
@@ -72,8 +72,7 @@ namespace NewLabyrinth
         {
             Stop();
             walkEnded = false;
-            var started = StartCoroutine(Walk());
-            if (!walkEnded) walk = started;
+            walk = StartCoroutine(Walk());
         }
 
         public void Stop()
@@ -121,7 +120,7 @@ namespace NewLabyrinth
             carry = 0f;
             for (; ; )
             {
-                if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
+                if (!OnArrived()) { walkEnded = true; yield break; }
 
                 if (HasArrivalAction)
                 {
@@ -137,7 +136,7 @@ namespace NewLabyrinth
                     for (var step = Lift(target); step.MoveNext(); ) yield return step.Current;
                     // After a lift the walker has changed floor, so OnArrived is asked again for
                     // the new floor before a direction is chosen.
-                    if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
+                    if (!OnArrived()) { walkEnded = true; yield break; }
                 }
 
                 int newDir = ChooseDirection();
@@ -172,14 +171,14 @@ namespace NewLabyrinth
                     {
                         // OnArrived runs before the arc, as at any stop, so a subclass can still
                         // end the walk at this cell.
-                        if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
+                        if (!OnArrived()) { walkEnded = true; yield break; }
 
                         for (var step = Arc(nextDir, delta == 1 ? 1f : -1f, 1.5f); step.MoveNext(); ) yield return step.Current;
                     }
                     else
                     {
                         for (var step = Approach(Center(Cell), delta == 0); step.MoveNext(); ) yield return step.Current;
-                        if (!OnArrived()) { walk = null; walkEnded = true; yield break; }
+                        if (!OnArrived()) { walkEnded = true; yield break; }
 
                         // Approach sets lateDir to -1 on every call, so a value from an earlier
                         // step never carries over.
