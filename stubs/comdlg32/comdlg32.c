@@ -64,7 +64,7 @@ int32_t GetOpenFileNameW(OPENFILENAMEW *ofn)
         uint32_t c = line[i];
         int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         if (extra) c &= 0x3F >> extra;
-        if (i + extra >= n + (extra ? 0 : 1)) return 0;
+        if (i + extra >= n) return 0;
         for (int k = 1; k <= extra; k++) c = (c << 6) | (line[i + k] & 0x3F);
         i += extra + 1;
         if (c >= 0x10000) {
