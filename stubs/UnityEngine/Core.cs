@@ -328,7 +328,6 @@ namespace UnityEngine
             foreach (var c in coroutines) c.done = true;
             coroutines.Clear();
         }
-
     }
 
     public class Transform : Component, IEnumerable
@@ -426,6 +425,5 @@ namespace UnityEngine
             for (var p = this; p != null; p = p.parent) if (p == ancestor) return true;
             return false;
         }
-
     }
 }

@@ -322,7 +322,6 @@ namespace UnityEngine
             return true;
         }
 
-
         // 16-bit PCM RIFF/WAVE, as the music placeholders are.
         internal static AudioClip FromWav(byte[] b)
         {

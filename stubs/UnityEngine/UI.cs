@@ -252,7 +252,6 @@ namespace UnityEngine.UI
             }
             return true;
         }
-
     }
 
     public class Button : Selectable
